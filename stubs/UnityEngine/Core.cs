@@ -104,11 +104,13 @@ namespace UnityEngine
         {
             this.name = name;
             m_Scene = SceneManager.GetActiveScene();
-            transform = new Transform();
+            // A RectTransform among the components takes the place of the plain Transform, as UI objects need.
+            var rect = components.Contains(typeof(RectTransform));
+            transform = rect ? new RectTransform() : new Transform();
             transform.Attach(this);
             m_Components.Add(transform);
             Host.AllObjects.Add(this);
-            foreach (var t in components) AddComponent(t);
+            foreach (var t in components) if (t != typeof(RectTransform)) AddComponent(t);
         }
 
         public bool activeSelf => m_Active;
