@@ -593,7 +593,7 @@ public class ChessHud : MonoBehaviour
         if (string.IsNullOrEmpty(url) && GUI.GetNameOfFocusedControl() != "ServerField")
         {
             Label(new Rect(urlRect.x + 6f, urlRect.y + 5f, urlRect.width - 8f, urlRect.height),
-                "default: " + AppConfig.OnlineDefault + " (type lan for this network, or a server's address)",
+                "default: " + ChessOnline.DefaultServerUrl + " (type lan for this network, or a server's address)",
                 s_Small);
         }
 

@@ -428,7 +428,7 @@ public partial class ChessPhoneUI : MonoBehaviour
         // These are the same phases in which OnNewOrResign resigns or leaves, so the label always
         // matches what a tap will do.
         bool onlineControls = online != null
-            && (online.State == ChessOnline.Phase.Creating || online.State == ChessOnline.Phase.Joining
+            && (online.State == ChessOnline.Phase.Connecting || online.State == ChessOnline.Phase.Waiting
                 || online.State == ChessOnline.Phase.Playing);
         ChessPhoneKit.SetText(_newButton, onlineControls
             ? (online.State == ChessOnline.Phase.Playing ? "Resign" : "Cancel")
@@ -452,7 +452,7 @@ public partial class ChessPhoneUI : MonoBehaviour
             online.Resign();
             return;
         }
-        if (online != null && (online.State == ChessOnline.Phase.Creating || online.State == ChessOnline.Phase.Joining))
+        if (online != null && (online.State == ChessOnline.Phase.Connecting || online.State == ChessOnline.Phase.Waiting))
         {
             online.Leave();
             return;
@@ -556,6 +556,28 @@ public partial class ChessPhoneUI : MonoBehaviour
     /// </summary>
     static readonly string Symbols = "qrbnp";
     static readonly string[] Glyphs = { "Q", "R", "B", "N", "P" };
+
+    // The opponent's pieces that side has taken, most valuable first, then its lead in material.
+    static string Captured(ChessDotNet.ChessGame game, Player side)
+    {
+        var counts = new int[2, Symbols.Length];
+        for (int f = 0; f < 8; f++)
+            for (int r = 1; r <= 8; r++)
+            {
+                var piece = game.GetPieceAt(new Position((ChessDotNet.File)f, r));
+                int i = piece == null ? -1 : Symbols.IndexOf(char.ToLowerInvariant(piece.GetFenCharacter()));
+                if (i >= 0) counts[piece.Owner == side ? 0 : 1, i]++;
+            }
+        var text = new System.Text.StringBuilder();
+        int lead = 0;
+        for (int i = 0; i < Material.Length; i++)
+        {
+            // A promoted pawn can leave more of a piece than the game began with, so nothing goes below zero.
+            text.Append(string.Concat(Enumerable.Repeat(Glyphs[i], Mathf.Max(0, Material[i].count - counts[1, i]))));
+            lead += (counts[0, i] - counts[1, i]) * Material[i].value;
+        }
+        return lead > 0 ? text + " +" + lead : text.ToString();
+    }
 
     /// <summary>
     /// The game whose result overlay was dismissed; the overlay stays hidden

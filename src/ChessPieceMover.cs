@@ -50,7 +50,7 @@ public class ChessPieceMover : MonoBehaviour
         _onArrive = onArrive;
     }
 
-    public void SetLifted(bool lifted, float amount)
+    public void SetLifted(bool lifted, float amount = 0.3f)
     {
         _liftTarget = lifted ? amount : 0f;
     }
@@ -72,7 +72,7 @@ public class ChessPieceMover : MonoBehaviour
     }
 
     // Grow from nothing into place.
-    public void PopIn(float duration, float delay = 0)
+    public void PopIn(float duration = 0.2f, float delay = 0)
     {
         _shrinking = false;
         _scaleDuration = duration;
@@ -83,7 +83,7 @@ public class ChessPieceMover : MonoBehaviour
     }
 
     // Shrink away and destroy, after `delay` seconds (so a leaving capture doesn't empty its square before the slide ends).
-    public void Capture(float duration, float delay)
+    public void Capture(float duration = 0.2f, float delay = 0)
     {
         _shrinking = true;
         _scaleDuration = duration;

@@ -296,7 +296,7 @@ public partial class ChessPhoneUI
                         if (!_name.isFocused && _name.text != online.PlayerName) _name.text = online.PlayerName;
                         ChessPhoneKit.SetText(_onlineStatus, online.StatusText);
 
-                        bool inGame = online.State == ChessOnline.Phase.Creating || online.State == ChessOnline.Phase.Joining
+                        bool inGame = online.State == ChessOnline.Phase.Connecting || online.State == ChessOnline.Phase.Waiting
                             || online.State == ChessOnline.Phase.Playing;
                         // The action button appears only during an online game or after one has
                         // ended.
