@@ -3,6 +3,7 @@
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 
     public class AudioClip : Object
     {
@@ -10,6 +11,7 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
+        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, length = (float)lengthSamples / frequency };
         public bool SetData(float[] data, int offset) => true;

@@ -69,6 +69,7 @@ namespace UnityEngine
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+        public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, mode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object
         {
@@ -325,8 +326,10 @@ namespace UnityEngine
         public bool isDone { get; internal set; } = true;
         public float progress => isDone ? 1f : 0f;
         public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { isDone = true; completed?.Invoke(this); }
+        Action<AsyncOperation> m_Completed;
+        // As in the engine, a handler added once the operation is done is called at once.
+        public event Action<AsyncOperation> completed { add { if (isDone) value(this); else m_Completed += value; } remove { m_Completed -= value; } }
+        internal void Complete() { isDone = true; m_Completed?.Invoke(this); }
     }
 
     public class MonoBehaviour : Behaviour

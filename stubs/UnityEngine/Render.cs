@@ -13,6 +13,7 @@ namespace UnityEngine
         public bool isReadable { get; set; } = true;
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public int[] triangles { get; set; } = new int[0];
+        public int lodCount => 1;
         public void RecalculateBounds()
         {
             if (vertices.Length == 0) return;
@@ -55,6 +56,7 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
+        public short forceMeshLod { get; set; } = -1;
 
         protected virtual Bounds LocalBounds
         {
@@ -240,6 +242,8 @@ namespace UnityEngine
         public Vector3 ScreenToWorldPoint(Vector3 p) { var r = ScreenPointToRay(p); return r.GetPoint(p.z); }
     }
 
+    public sealed class LightProbes : Object { public static void TetrahedralizeAsync() { } }
+
     public static class RenderSettings
     {
         public static AmbientMode ambientMode { get; set; }
@@ -310,6 +314,7 @@ namespace UnityEngine.Rendering.PostProcessing
         public Antialiasing antialiasingMode;
         public LayerMask volumeLayer;
         public Transform volumeTrigger;
+        public void Init(PostProcessResources resources) { }
     }
     public sealed class PostProcessVolume : MonoBehaviour
     {
@@ -320,4 +325,5 @@ namespace UnityEngine.Rendering.PostProcessing
         public PostProcessProfile sharedProfile;
     }
     public sealed class PostProcessProfile : ScriptableObject { }
+    public sealed class PostProcessResources : ScriptableObject { }
 }

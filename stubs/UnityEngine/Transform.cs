@@ -85,7 +85,7 @@ namespace UnityEngine
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
 
