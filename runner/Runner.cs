@@ -1,1 +1,137 @@
-public static class Runner { public static int Main(string[] args) { return 0; } }
+/*
+ * The host's part, for running the game without the engine: calls the game's
+ * [RuntimeInitializeOnLoadMethod] start, drives frames at 30 a second, takes typed input lines on
+ * standard input and prints what the game shows (Debug lines, IMGUI, UI and 3D texts as they appear,
+ * ChessClickRouter.LastClick). Its own flag -vr makes the platform Android, which starts the VR
+ * path; every other argument is left for the game. Input lines:
+ *   click X Y | drag X1 Y1 X2 Y2   screen pixels from the top left
+ *   button TEXT                    an IMGUI button, a UI button or a VR panel button by its label
+ *   key KEYCODE | type TEXT | enter
+ *   frames N | show | quit
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+public static class Runner
+{
+    static HashSet<string> s_Shown = new HashSet<string>();
+    static string s_LastClick = ChessClickRouter.LastClick;
+
+    public static int Main(string[] args)
+    {
+        if (args.Contains("-vr")) Application.platform = RuntimePlatform.Android;
+        Application.logMessageReceived += (text, trace, type) =>
+            Console.WriteLine(type == LogType.Log ? text : type == LogType.Exception ? $"{type}: {text}\n{trace}" : $"{type}: {text}");
+        Host.Start(typeof(ChessBootstrap).Assembly);
+
+        var lines = new BlockingCollection<string>();
+        new Thread(() => { string l; while ((l = Console.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+        int wait = 0;
+        while (true)
+        {
+            if (wait == 0 && lines.TryTake(out var line))
+            {
+                var w = line.Trim().Split(' ', 2);
+                if (w[0] == "quit") break;
+                try { wait = Run(w[0], w.Length > 1 ? w[1] : ""); }
+                catch (Exception ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is ArgumentException) { Console.WriteLine($"? {line}"); }
+                continue;
+            }
+            if (wait == 0 && lines.IsCompleted) break;
+            if (wait > 0) wait--;
+            Frame();
+        }
+        Host.Quit();
+        return 0;
+    }
+
+    internal static void Frame()
+    {
+        Host.Frame();
+        Thread.Sleep((int)(Host.FrameSeconds * 1000));
+        var now = Texts().ToHashSet();
+        foreach (var t in now) if (!s_Shown.Contains(t)) Console.WriteLine(t);
+        s_Shown = now;
+        if (ChessClickRouter.LastClick != s_LastClick) Console.WriteLine("click: " + (s_LastClick = ChessClickRouter.LastClick));
+    }
+
+    static IEnumerable<string> Texts()
+    {
+        foreach (var i in GUI.Drawn)
+            if (i.Kind != "box" || !string.IsNullOrEmpty(i.Text)) yield return $"[{i.Kind}] {i.Text}";
+        foreach (var t in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None))
+            if (t.isActiveAndEnabled && t.text.Length > 0) yield return "[ui] " + t.text;
+        foreach (var t in UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None))
+            if (t.gameObject.activeInHierarchy && t.text.Length > 0) yield return "[3d] " + t.text;
+    }
+
+    // Runs one command; returns how many frames to run before the next line is read.
+    internal static int Run(string cmd, string rest)
+    {
+        var n = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        switch (cmd)
+        {
+            case "click": Press(new Vector2(float.Parse(n[0]), float.Parse(n[1])), null); return 0;
+            case "drag": Press(new Vector2(float.Parse(n[0]), float.Parse(n[1])), new Vector2(float.Parse(n[2]), float.Parse(n[3]))); return 0;
+            case "button": Button(rest); return 0;
+            case "key":
+                var k = Enum.Parse<KeyCode>(rest, true);
+                Input.SetKey(k, true);
+                GUI.Queue(new Event { type = EventType.KeyDown, keyCode = k });
+                Frame();
+                Input.SetKey(k, false);
+                return 1;
+            case "type":
+                if (!EventSystem.Type(rest, false))
+                    foreach (var c in rest) GUI.Queue(new Event { type = EventType.KeyDown, character = c });
+                return 1;
+            case "enter":
+                if (!EventSystem.Type("", true)) GUI.Queue(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return, character = '\n' });
+                return 1;
+            case "frames": return int.Parse(rest);
+            case "show": foreach (var t in Texts()) Console.WriteLine(t); return 0;
+            default: throw new FormatException();
+        }
+    }
+
+    // A left press at a point (from the top left), one frame held, then released there or at the drag's end.
+    static void Press(Vector2 at, Vector2? to)
+    {
+        Vector2 Bottom(Vector2 p) => new Vector2(p.x, Screen.height - p.y);
+        Input.mousePosition = Bottom(at);
+        Input.SetKey(KeyCode.Mouse0, true);
+        GUI.Queue(new Event { type = EventType.MouseDown, button = 0, mousePosition = at });
+        EventSystem.PointerDown(Bottom(at));
+        Frame();
+        var end = to ?? at;
+        if (to.HasValue)
+        {
+            Input.mousePosition = Bottom(end);
+            GUI.Queue(new Event { type = EventType.MouseDrag, button = 0, mousePosition = end, delta = end - at });
+            EventSystem.Drag(Bottom(end), Bottom(end) - Bottom(at));
+            Frame();
+        }
+        Input.SetKey(KeyCode.Mouse0, false);
+        GUI.Queue(new Event { type = EventType.MouseUp, button = 0, mousePosition = end });
+        EventSystem.PointerUp(Bottom(end));
+        Frame();
+    }
+
+    static void Button(string label)
+    {
+        var item = GUI.Drawn.Where(i => i.Kind == "button" || i.Kind.StartsWith("toggle"))
+            .OrderBy(i => i.Text == label ? 0 : 1).FirstOrDefault(i => i.Text != null && i.Text.Contains(label));
+        if (item.Text != null) { Press(item.Rect.center, null); return; }
+        var ui = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
+            .FirstOrDefault(b => b.isActiveAndEnabled && b.GetComponentsInChildren<UnityEngine.UI.Text>().Any(t => t.text.Contains(label)));
+        if (ui != null) { var c = ((RectTransform)ui.transform).ScreenRect.center; Press(new Vector2(c.x, Screen.height - c.y), null); return; }
+        var vr = UnityEngine.Object.FindObjectsByType<ChessVrButton>(FindObjectsSortMode.None).FirstOrDefault(b => b.Label != null && b.Label.Contains(label));
+        if (vr != null) { vr.Press(); Frame(); return; }
+        Console.WriteLine($"no button \"{label}\"");
+    }
+}

@@ -59,6 +59,7 @@ public static class ChessSceneBuilder
         cam.transform.rotation = Quaternion.Euler(60f, 0f, 0f);
         var rig = cam.AddComponent<ChessCameraRig>();
         rig.Board = board.GetComponent<ChessBoardView>();
+        if (ChessPlatform.IsVr) ChessVrManager.Create(rig.Board, camera);
 
         RenderSettings.ambientMode = AmbientMode.Trilight;
         RenderSettings.ambientSkyColor = new Color(0.55f, 0.62f, 0.72f);

@@ -281,6 +281,7 @@ namespace UnityEngine
     }
 
     // 3D text: nothing is drawn, and the runner reads the text of the active ones.
+    [RequireComponent(typeof(MeshRenderer))]
     public class TextMesh : Component
     {
         public string text { get; set; } = "";
