@@ -2,12 +2,12 @@
  * The host's part, for running the game without the engine: calls the game's
  * [RuntimeInitializeOnLoadMethod] start, drives frames at 30 a second, takes typed input lines on
  * standard input and prints what the game shows (Debug lines, IMGUI, UI and 3D texts as they appear,
- * ChessClickRouter.LastClick). Its own flag -vr makes the platform Android, which starts the VR
+ * ChessClickRouter.LastClick, the sound last played). Its own flag -vr makes the platform Android, which starts the VR
  * path; every other argument is left for the game. Input lines:
- *   click X Y | drag X1 Y1 X2 Y2   screen pixels from the top left
+ *   click X Y | drag X1 Y1 X2 Y2   screen pixels from the top left, or a square's name (click e2, drag e2 e4)
  *   button TEXT                    an IMGUI button, a UI button or a VR panel button by its label
  *   key KEYCODE | type TEXT | enter
- *   frames N | show | quit
+ *   frames N | show (every text, IMGUI ones with their screen point) | quit
  */
 using System;
 using System.Collections.Concurrent;
@@ -20,7 +20,7 @@ using UnityEngine.EventSystems;
 public static class Runner
 {
     static HashSet<string> s_Shown = new HashSet<string>();
-    static string s_LastClick = ChessClickRouter.LastClick;
+    static string s_LastClick = ChessClickRouter.LastClick, s_LastSound;
 
     public static int Main(string[] args)
     {
@@ -53,17 +53,18 @@ public static class Runner
     internal static void Frame()
     {
         Host.Frame();
-        Thread.Sleep((int)(Host.FrameSeconds * 1000));
+        Thread.Sleep(1000 / 30);
         var now = Texts().ToHashSet();
         foreach (var t in now) if (!s_Shown.Contains(t)) Console.WriteLine(t);
         s_Shown = now;
         if (ChessClickRouter.LastClick != s_LastClick) Console.WriteLine("click: " + (s_LastClick = ChessClickRouter.LastClick));
+        if (AudioSource.LastPlayed != s_LastSound) Console.WriteLine("sound: " + (s_LastSound = AudioSource.LastPlayed));
     }
 
-    static IEnumerable<string> Texts()
+    static IEnumerable<string> Texts(bool at = false)
     {
         foreach (var i in GUI.Drawn)
-            if (i.Kind != "box" || !string.IsNullOrEmpty(i.Text)) yield return $"[{i.Kind}] {i.Text}";
+            if (i.Kind != "box" || !string.IsNullOrEmpty(i.Text)) yield return $"[{i.Kind}] {i.Text}" + (at ? $"  @ {i.Rect.center.x:0} {i.Rect.center.y:0}" : "");
         foreach (var t in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None))
             if (t.isActiveAndEnabled && t.text.Length > 0) yield return "[ui] " + t.text;
         foreach (var t in UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None))
@@ -76,8 +77,8 @@ public static class Runner
         var n = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         switch (cmd)
         {
-            case "click": Press(new Vector2(float.Parse(n[0]), float.Parse(n[1])), null); return 0;
-            case "drag": Press(new Vector2(float.Parse(n[0]), float.Parse(n[1])), new Vector2(float.Parse(n[2]), float.Parse(n[3]))); return 0;
+            case "click": Press(Point(n, 0), null); return 0;
+            case "drag": Press(Point(n, 0), Point(n, n.Length == 2 ? 1 : 2)); return 0;
             case "button": Button(rest); return 0;
             case "key":
                 var k = Enum.Parse<KeyCode>(rest, true);
@@ -85,6 +86,7 @@ public static class Runner
                 GUI.Queue(new Event { type = EventType.KeyDown, keyCode = k });
                 Frame();
                 Input.SetKey(k, false);
+                GUI.Queue(new Event { type = EventType.KeyUp, keyCode = k });
                 return 1;
             case "type":
                 if (!EventSystem.Type(rest, false))
@@ -94,9 +96,17 @@ public static class Runner
                 if (!EventSystem.Type("", true)) GUI.Queue(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return, character = '\n' });
                 return 1;
             case "frames": return int.Parse(rest);
-            case "show": foreach (var t in Texts()) Console.WriteLine(t); return 0;
+            case "show": foreach (var t in Texts(true)) Console.WriteLine(t); return 0;
             default: throw new FormatException();
         }
+    }
+
+    // X Y, or a square's name for where the camera shows that square now.
+    static Vector2 Point(string[] n, int i)
+    {
+        if (n[i].Length != 2 || !char.IsLetter(n[i][0])) return new Vector2(float.Parse(n[i]), float.Parse(n[i + 1]));
+        var p = Camera.main.WorldToScreenPoint(UnityEngine.Object.FindAnyObjectByType<ChessBoardView>().SquareWorld(new ChessDotNet.Position(n[i])));
+        return new Vector2(p.x, Screen.height - p.y);
     }
 
     // A left press at a point (from the top left), one frame held, then released there or at the drag's end.

@@ -1,5 +1,4 @@
 using System.Linq;
-using ChessDotNet;
 using UnityEngine;
 
 // Starts the game as the runner does and drives it through the runner's input lines.
@@ -23,11 +22,27 @@ static class Game
 
     public static void Line(string line) { var w = line.Split(' ', 2); Frames(Runner.Run(w[0], w.Length > 1 ? w[1] : "")); }
 
-    // A click on a square where the camera shows it.
-    public static void Click(string square)
+    // Runs frames until the condition holds, as long as a slow engine may need.
+    public static bool Until(System.Func<bool> done, int frames = 600)
     {
-        var p = Camera.main.WorldToScreenPoint(Object.FindAnyObjectByType<ChessBoardView>().SquareWorld(new Position(square)));
-        Line($"click {p.x} {Screen.height - p.y}");
+        for (int i = 0; i < frames && !done(); i++) Runner.Frame();
+        return done();
+    }
+
+    // Both sides played from this screen: the HUD's opponent switched to a human, options closed.
+    public static void StartTwoPlayer()
+    {
+        Start();
+        Line("button Skip");
+        Line("button Options");
+        Line("button >");
+        Line("button Hide options");
+    }
+
+    // Clicks each move's two squares, then lets the camera turn to the side to move.
+    public static void Moves(params string[] uci)
+    {
+        foreach (var m in uci) { Line("click " + m.Substring(0, 2)); Line("click " + m.Substring(2, 2)); Frames(45); }
     }
 
     public static bool Shows(string text) => GUI.Drawn.Any(i => i.Text != null && i.Text.Contains(text));

@@ -14,7 +14,7 @@ public class StartTests
         Assert.Equal("MainCamera", Camera.main.tag);
         Assert.True(Game.Shows("Take back"));
 
-        Game.Click("e2");
+        Game.Line("click e2");
         Assert.Equal("Selected e2 (accepted).", ChessClickRouter.LastClick);
     }
 }
