@@ -3,11 +3,11 @@
  * [RuntimeInitializeOnLoadMethod] start, drives frames at 30 a second, takes typed input lines on
  * standard input and prints what the game shows (Debug lines, IMGUI, UI and 3D texts as they appear,
  * ChessClickRouter.LastClick, the sound last played). Its own flag -vr makes the platform Android, which starts the VR
- * path; every other argument is left for the game. Input lines:
+ * path, and -chess-phone gets a portrait phone screen; every argument is left for the game. Input lines:
  *   click X Y | drag X1 Y1 X2 Y2   screen pixels from the top left, or a square's name (click e2, drag e2 e4)
- *   button TEXT                    an IMGUI button, a UI button or a VR panel button by its label
+ *   button TEXT                    an IMGUI button, a UI button (or its sprite's name) or a VR panel button by its label
  *   key KEYCODE | type TEXT | enter
- *   frames N | show (every text, IMGUI ones with their screen point) | quit
+ *   frames N | show (every text, IMGUI and UI ones with their screen point) | quit
  */
 using System;
 using System.Collections.Concurrent;
@@ -25,6 +25,7 @@ public static class Runner
     public static int Main(string[] args)
     {
         if (args.Contains("-vr")) Application.platform = RuntimePlatform.Android;
+        if (args.Contains("-chess-phone")) { Screen.width = 1080; Screen.height = 1920; Screen.orientation = ScreenOrientation.Portrait; }
         Application.logMessageReceived += (text, trace, type) =>
             Console.WriteLine(type == LogType.Log ? text : type == LogType.Exception ? $"{type}: {text}\n{trace}" : $"{type}: {text}");
         Host.Start(typeof(ChessBootstrap).Assembly);
@@ -66,7 +67,8 @@ public static class Runner
         foreach (var i in GUI.Drawn)
             if (i.Kind != "box" || !string.IsNullOrEmpty(i.Text)) yield return $"[{i.Kind}] {i.Text}" + (at ? $"  @ {i.Rect.center.x:0} {i.Rect.center.y:0}" : "");
         foreach (var t in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None))
-            if (t.isActiveAndEnabled && t.text.Length > 0) yield return "[ui] " + t.text;
+            if (t.isActiveAndEnabled && t.text.Length > 0)
+                yield return "[ui] " + t.text + (at ? $"  @ {t.rectTransform.ScreenRect.center.x:0} {Screen.height - t.rectTransform.ScreenRect.center.y:0}" : "");
         foreach (var t in UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None))
             if (t.gameObject.activeInHierarchy && t.text.Length > 0) yield return "[3d] " + t.text;
     }
@@ -105,7 +107,16 @@ public static class Runner
     static Vector2 Point(string[] n, int i)
     {
         if (n[i].Length != 2 || !char.IsLetter(n[i][0])) return new Vector2(float.Parse(n[i]), float.Parse(n[i + 1]));
-        var p = Camera.main.WorldToScreenPoint(UnityEngine.Object.FindAnyObjectByType<ChessBoardView>().SquareWorld(new ChessDotNet.Position(n[i])));
+        var sq = new ChessDotNet.Position(n[i]);
+        var phone = UnityEngine.Object.FindAnyObjectByType<ChessPhoneBoard>();
+        if (phone != null)   // the phone board: an 8 by 8 grid over its rect, turned when flipped
+        {
+            var r = ((RectTransform)phone.transform).ScreenRect;
+            float f = (int)sq.File + 0.5f, k = sq.Rank - 0.5f;
+            if (phone.Flipped) { f = 8 - f; k = 8 - k; }
+            return new Vector2(r.x + r.width * f / 8, Screen.height - (r.y + r.height * k / 8));
+        }
+        var p = Camera.main.WorldToScreenPoint(UnityEngine.Object.FindAnyObjectByType<ChessBoardView>().SquareWorld(sq));
         return new Vector2(p.x, Screen.height - p.y);
     }
 
@@ -138,7 +149,8 @@ public static class Runner
             .OrderBy(i => i.Text == label ? 0 : 1).FirstOrDefault(i => i.Text != null && i.Text.Contains(label));
         if (item.Text != null) { Press(item.Rect.center, null); return; }
         var ui = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
-            .FirstOrDefault(b => b.isActiveAndEnabled && b.GetComponentsInChildren<UnityEngine.UI.Text>().Any(t => t.text.Contains(label)));
+            .FirstOrDefault(b => b.isActiveAndEnabled && (b.GetComponentsInChildren<UnityEngine.UI.Text>().Any(t => t.text.Contains(label))
+                || b.GetComponentsInChildren<UnityEngine.UI.Image>().Any(i => i.sprite != null && i.sprite.name == label)));
         if (ui != null) { var c = ((RectTransform)ui.transform).ScreenRect.center; Press(new Vector2(c.x, Screen.height - c.y), null); return; }
         var vr = UnityEngine.Object.FindObjectsByType<ChessVrButton>(FindObjectsSortMode.None).FirstOrDefault(b => b.Label != null && b.Label.Contains(label));
         if (vr != null) { vr.Press(); Frame(); return; }

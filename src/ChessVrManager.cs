@@ -82,6 +82,8 @@ public class ChessVrManager : MonoBehaviour
         // A tracked hand takes over from the controller of the same side.
         foreach (var (controller, hand) in _pointers)
             controller.Suppressed = hand.IsTracked;
+        // In the headset a player hands the clock over by pressing it, as the panel tells them.
+        if (ChessClock.Instance != null) ChessClock.Instance.PressToSwitch = true;
     }
 
     public void SetSeated(bool seated)
