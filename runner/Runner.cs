@@ -29,6 +29,7 @@ public static class Runner
         Application.logMessageReceived += (text, trace, type) =>
             Console.WriteLine(type == LogType.Log ? text : type == LogType.Exception ? $"{type}: {text}\n{trace}" : $"{type}: {text}");
         Host.Start(typeof(ChessBootstrap).Assembly);
+        Frame();   // the first frame is shown before any line is read
 
         var lines = new BlockingCollection<string>();
         new Thread(() => { string l; while ((l = Console.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
