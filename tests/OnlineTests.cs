@@ -15,18 +15,31 @@ public class OnlineTests
         return port;
     }
 
+    // The server stand-in on a free port, and its address.
+    static Session Server(out string url)
+    {
+        int port = FreePort();
+        url = "ws://127.0.0.1:" + port;
+        var server = Runs.Start(Runs.NewPrefs(), "ChessServer.dll", port.ToString());
+        server.WaitFor("chess server on " + url);
+        return server;
+    }
+
+    // A game with settings of its own, pointed at the server, its Online tab open and one button pressed.
+    static Session Player(string url, string button)
+    {
+        var player = Runs.Start(Runs.NewPrefs(), "Chess.dll", "-chess-server", url);
+        player.Send($"button Skip\nbutton Options\nbutton Online\nbutton {button}\n");
+        return player;
+    }
+
     [Fact]
     public void TwoPlayersPairByQuickMatchAndSeeEachOthersMoves()
     {
-        int port = FreePort();
-        var url = "ws://127.0.0.1:" + port;
-        using var server = Runs.Start(Runs.NewPrefs(), "ChessServer.dll", port.ToString());
-        server.WaitFor("chess server on " + url);
-        using var white = Runs.Start(Runs.NewPrefs(), "Chess.dll", "-chess-server", url);
-        white.Send("button Skip\nbutton Options\nbutton Online\nbutton Quick match\n");
+        using var server = Server(out var url);
+        using var white = Player(url, "Quick match");
         white.WaitFor("[label] Looking for an opponent (10 + 0 min)…");
-        using var black = Runs.Start(Runs.NewPrefs(), "Chess.dll", "-chess-server", url);
-        black.Send("button Skip\nbutton Options\nbutton Online\nbutton Quick match\n");
+        using var black = Player(url, "Quick match");
         black.WaitFor("[label] Playing Black against");
         white.WaitFor("[label] Playing White against");
         white.Send("button Hide options\nclick e2\nclick e4\n");
@@ -36,16 +49,11 @@ public class OnlineTests
     [Fact]
     public void PrivateGameByCodeEndsByResignationForBothAndIsInTheHistory()
     {
-        int port = FreePort();
-        var url = "ws://127.0.0.1:" + port;
-        using var server = Runs.Start(Runs.NewPrefs(), "ChessServer.dll", port.ToString());
-        server.WaitFor("chess server on " + url);
-        using var white = Runs.Start(Runs.NewPrefs(), "Chess.dll", "-chess-server", url);
-        white.Send("button Skip\nbutton Options\nbutton Online\nbutton Create game\n");
+        using var server = Server(out var url);
+        using var white = Player(url, "Create game");
         white.WaitFor(". Tell your opponent to join with it.");
         var code = Regex.Match(white.Output, @"Game code (\d{4})\.").Groups[1].Value;
-        using var black = Runs.Start(Runs.NewPrefs(), "Chess.dll", "-chess-server", url);
-        black.Send("button Skip\nbutton Options\nbutton Online\nbutton Join\n");
+        using var black = Player(url, "Join");
         black.WaitFor("[label] Enter the 4-digit code your opponent sees.");
         black.Send($"click 192 419\ntype {code}\nbutton Join\n");
         black.WaitFor($"[label] Playing Black against");
