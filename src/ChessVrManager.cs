@@ -33,6 +33,13 @@ public class ChessVrManager : MonoBehaviour
 
     void Awake() => Instance = this;
 
+    // In the headset a player hands the clock over by pressing it, as the panel tells them. The scene builder adds
+    // the clock after this rig, so it is there by the first frame.
+    void Start()
+    {
+        if (ChessClock.Instance != null) ChessClock.Instance.PressToSwitch = true;
+    }
+
     void OnDestroy()
     {
         if (Instance == this) Instance = null;
@@ -82,8 +89,6 @@ public class ChessVrManager : MonoBehaviour
         // A tracked hand takes over from the controller of the same side.
         foreach (var (controller, hand) in _pointers)
             controller.Suppressed = hand.IsTracked;
-        // In the headset a player hands the clock over by pressing it, as the panel tells them.
-        if (ChessClock.Instance != null) ChessClock.Instance.PressToSwitch = true;
     }
 
     public void SetSeated(bool seated)

@@ -1,24 +1,13 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
 
 // Online play against the server stand-in on this machine, and against a server that is not there.
 public class OnlineTests
 {
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     // The server stand-in on a free port, and its address.
     static Session Server(out string url)
     {
-        int port = FreePort();
+        int port = Runs.FreePort();
         url = "ws://127.0.0.1:" + port;
         var server = Runs.Start(Runs.NewPrefs(), "ChessServer.dll", port.ToString());
         server.WaitFor("chess server on " + url);
@@ -68,7 +57,7 @@ public class OnlineTests
     [Fact]
     public void UnreachableServerShowsTheClientsError()
     {
-        var server = "ws://127.0.0.1:" + FreePort();
+        var server = "ws://127.0.0.1:" + Runs.FreePort();
         var output = Runs.Run(Runs.NewPrefs(), "button Skip\nbutton Options\nbutton Online\nbutton Quick match\nframes 90\n", "-chess-server", server);
         Assert.Contains("[label] Looking for an opponent…", output);
         Assert.Contains($"[label] Could not reach the server ({server}).", output);

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
@@ -11,10 +10,7 @@ public class ReportsAndSpeechTests
     [Fact]
     public void LaunchReportArrivesAndMovesAreSpokenWithSpeechOn()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = Runs.FreePort();
         var received = Path.GetTempFileName();
         using var receiver = Process.Start("python3", new[] { Path.Combine(Runs.Stubs, "receiver", "report-receiver.py"), port.ToString(), received });
         try

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -18,6 +20,16 @@ static class Runs
             while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
             return Path.Combine(dir.FullName, "stubs");
         }
+    }
+
+    // A port nothing listens on now, for a server of this machine.
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public static string NewPrefs() => Path.Combine(Path.GetTempPath(), "chess-prefs-" + Guid.NewGuid().ToString("N"));

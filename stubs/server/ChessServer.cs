@@ -149,11 +149,11 @@ static class ChessServer
                 if (side >= 0 && game.Result == null) Move(game, side, msg.uci ?? "");
                 break;
             case "resign":
-                if (side >= 0 && game.Result == null) End(game, side == 0 ? "0-1" : "1-0", "resign");
+                if (side >= 0 && game.Result == null) End(game, Lost(side), "resign");
                 break;
             case "leave":
                 Waiting.Remove(me);
-                if (side >= 0 && game.Result == null) End(game, side == 0 ? "0-1" : "1-0", "abandoned");
+                if (side >= 0 && game.Result == null) End(game, Lost(side), "abandoned");
                 me.Game = null;
                 break;
             case "profile":
@@ -190,8 +190,8 @@ static class ChessServer
     static void Move(Game game, int side, string uci)
     {
         var move = uci.Length < 4 ? null : new Move(uci.Substring(0, 2), uci.Substring(2, 2), (Player)side, uci.Length > 4 ? uci[4] : (char?)null);
-        if (game.Running == side && game.Left(side) <= 0) { End(game, side == 0 ? "0-1" : "1-0", "time"); return; }
         long left = game.Left(side);
+        if (game.Running == side && left <= 0) { End(game, Lost(side), "time"); return; }
         if ((int)game.Board.WhoseTurn != side || game.Board.MakeMove(move, false) == MoveType.Invalid) { SendState(game, side); return; }
         game.Ms[side] = left;
         if (game.Timed) game.Ms[side] += (long)(game.Increment * 1000);
@@ -204,12 +204,15 @@ static class ChessServer
         foreach (var seat in game.Seats) Send(seat, relay);
 
         var next = game.Board.WhoseTurn;
-        if (game.Board.IsCheckmated(next)) End(game, next == Player.White ? "0-1" : "1-0", "checkmate");
+        if (game.Board.IsCheckmated(next)) End(game, Lost((int)next), "checkmate");
         else if (game.Board.IsStalemated(next)) End(game, "1/2-1/2", "stalemate");
         else if (game.Board.IsDraw())
             End(game, "1/2-1/2", int.Parse(fen[4]) >= 100 ? "the fifty-move rule"
                 : game.Seen.Count(s => s == game.Seen[^1]) >= 3 ? "repetition" : "insufficient material");
     }
+
+    // The result of a game that this side lost.
+    static string Lost(int side) => side == 0 ? "0-1" : "1-0";
 
     static void End(Game game, string result, string reason)
     {
@@ -222,11 +225,10 @@ static class ChessServer
         for (int side = 0; side < 2; side++)
         {
             if (!Played.TryGetValue(game.Ids[side], out var list)) Played[game.Ids[side]] = list = new List<History>();
-            string won = side == 0 ? "1-0" : "0-1";
             list.Add(new History
             {
                 id = Games.IndexOf(game) + 1, color = side == 0 ? "white" : "black", opponent = game.Names[1 - side],
-                outcome = result == won ? "win" : result.StartsWith("1/2") ? "draw" : "loss", result = result, reason = reason,
+                outcome = result == Lost(1 - side) ? "win" : result.StartsWith("1/2") ? "draw" : "loss", result = result, reason = reason,
                 date = DateTime.UtcNow.ToString("o"), plies = game.Moves.Count, minutes = game.Minutes, increment = game.Increment,
             });
         }
@@ -272,10 +274,10 @@ static class ChessServer
                 foreach (var game in Games.Where(g => g.Result == null).ToList())
                 {
                     int running = game.Running;
-                    if (running >= 0 && game.Left(running) <= 0) End(game, running == 0 ? "0-1" : "1-0", "time");
+                    if (running >= 0 && game.Left(running) <= 0) End(game, Lost(running), "time");
                     else for (int side = 0; side < 2; side++)
                         if (game.GoneSince[side] is DateTime gone && (DateTime.UtcNow - gone).TotalSeconds > ReturnSeconds)
-                        { End(game, side == 0 ? "0-1" : "1-0", "abandoned"); break; }
+                        { End(game, Lost(side), "abandoned"); break; }
                 }
     }
 
