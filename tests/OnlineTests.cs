@@ -23,16 +23,28 @@ public class OnlineTests
     }
 
     [Fact]
-    public void TwoPlayersPairByQuickMatchAndSeeEachOthersMoves()
+    public void TwoPlayersPairByQuickMatchSeeEachOthersMovesAndDrawByRepetition()
     {
         using var server = Server(out var url);
         using var white = Player(url, "Quick match");
         white.WaitFor("[label] Looking for an opponent (10 + 0 min)…");
-        using var black = Player(url, "Quick match");
-        black.WaitFor("[label] Playing Black against");
+        using var black = Runs.Start(Runs.NewPrefs(), "Chess.dll", "-chess-phone", "-chess-quickmatch", "-chess-server", url);
         white.WaitFor("[label] Playing White against");
-        white.Send("button Hide options\nclick e2\nclick e4\n");
-        black.WaitFor("[label] Your move (Black).");
+        white.Send("button Hide options\n");
+
+        // The knights go out and back twice: the third time the start stands is a draw by repetition.
+        // Each move is waited for in the Black phone's move list.
+        string[] moves = { "g1f3", "g8f6", "f3g1", "f6g8", "g1f3", "g8f6", "f3g1", "f6g8" };
+        var list = "[ui]";
+        for (int i = 0; i < moves.Length; i++)
+        {
+            (i % 2 == 0 ? white : black).Send($"frames 30\nclick {moves[i][..2]}\nclick {moves[i][2..]}\n");
+            list += (i % 2 == 0 ? (i == 0 ? " " : "   ") + (i / 2 + 1) + ". " : " ") + "N" + moves[i][2..];
+            black.WaitFor(list + "\n");
+            // The Black phone has rank 8 in the bottom-left cell.
+            if (i == 0) { black.Send("show\n"); black.WaitFor("[ui] 8  @ 68 1275"); }
+        }
+        white.WaitFor("[label] Draw by repetition.");
     }
 
     [Fact]

@@ -57,6 +57,8 @@ class Game
     public DateTime TurnStarted;
     public string Result, Reason;
     public bool Timed => Minutes > 0f;
+    // Repetitions count from the starting position on.
+    public Game() => Seen.Add(string.Join(" ", Board.GetFen().Split(' ').Take(4)));
     // The side to move's clock runs from White's first move on.
     public int Running => !Timed || Result != null || Moves.Count == 0 ? -1 : (int)Board.WhoseTurn;
     public long Left(int side) => Ms[side] - (side == Running ? (long)(DateTime.UtcNow - TurnStarted).TotalMilliseconds : 0);
