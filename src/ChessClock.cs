@@ -109,8 +109,10 @@ public class ChessClock : MonoBehaviour
                                               Running.HasValue && _controller.IsHumanSide(Running.Value) &&
                                               _controller.MoveHistory.Count > 1;
 
-        // Sets both clocks now, without waiting for the next GameStarted.
+        // Sets both clocks now, without waiting for the next GameStarted; after a -chess-moves
+        // preset the side to move runs.
         ResetClock();
+        Resume(_controller.Game.WhoseTurn);
     }
 
     void OnDestroy()

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using ChessDotNet;
 using UnityEngine;
@@ -74,6 +75,11 @@ public class DesktopTests
         Game.Frames(1);
         Assert.True(Game.Shows("Out of time") && Game.Shows("White wins."));
         Assert.False(Controller.CanTakeBack);
+
+        // After a preset of one move Black's clock runs, and takes the increment when the engine moves.
+        var prefs = Directory.CreateDirectory(Runs.NewPrefs()).FullName;
+        System.IO.File.WriteAllText(Path.Combine(prefs, "prefs.txt"), "chess.tutorialDone\t1\nchess.timeControl\t4\n");
+        Assert.Matches(@"Black 15:(0[1-9]|10)", Runs.Run(prefs, "frames 300\n", "-chess-moves", "e2e4"));
     }
 
     [Fact]
