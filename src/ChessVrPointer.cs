@@ -103,7 +103,7 @@ public abstract class ChessVrPointer : MonoBehaviour
         if (_hover != null) _hover.SetHover(true);
     }
 
-    /// <summary>A fingertip inside a button's collider presses it, once per touch.</summary>
+    /// <summary>A fingertip within about a centimetre of a button's collider presses it, once per touch.</summary>
     void UpdatePoke()
     {
         ChessVrButton touched = null;
@@ -113,7 +113,11 @@ public abstract class ChessVrPointer : MonoBehaviour
             foreach (var b in FindObjectsByType<ChessVrButton>())
             {
                 var c = b.GetComponentInChildren<Collider>();
-                if (c != null && c.enabled && c.bounds.Contains(tip)) { touched = b; break; }
+                if (c == null || !c.enabled) continue;
+                // The buttons are flat quads, so their bounds are grown by a centimetre on each side.
+                var reach = c.bounds;
+                reach.Expand(0.02f);
+                if (reach.Contains(tip)) { touched = b; break; }
             }
         }
         if (touched != null && touched != _poked)
