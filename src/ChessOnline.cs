@@ -802,16 +802,13 @@ public class ChessOnline : MonoBehaviour
 
             case "error":
                 StatusText = msg.message;
-                // An error during a fresh connection ends it. During play it is only shown. During
-                // a reconnect window it ends the rejoin, as Offline for a resume and as Over
-                // otherwise.
+                // An error during a fresh connection ends it. During a reconnect window it ends the
+                // rejoin, as Offline for a resume and as Over otherwise. During play it is only shown.
                 if (State == Phase.Connecting && !_resuming)
                 {
                     State = Phase.Offline;
                     CloseSocket();
                 }
-                else if (State == Phase.Playing)
-                    Controller?.ShowStatus(msg.message);
                 else if (_reconnectUntil >= 0f)
                 {
                     _reconnectUntil = -1f;
@@ -820,6 +817,8 @@ public class ChessOnline : MonoBehaviour
                     CloseSocket();
                     Controller?.EndOnline(msg.message, null, null, false);
                 }
+                else if (State == Phase.Playing)
+                    Controller?.ShowStatus(msg.message);
                 break;
         }
     }
