@@ -39,12 +39,15 @@ public class OnlineTests
         for (int i = 0; i < moves.Length; i++)
         {
             (i % 2 == 0 ? white : black).Send($"frames 30\nclick {moves[i][..2]}\nclick {moves[i][2..]}\n");
-            list += (i % 2 == 0 ? (i == 0 ? " " : "   ") + (i / 2 + 1) + ". " : " ") + "N" + moves[i][2..];
+            // The phone lists them as "1. Nf3 Nf6   2. Ng1 …".
+            list += i == 0 ? " 1." : i % 2 == 0 ? $"   {i / 2 + 1}." : "";
+            list += " N" + moves[i][2..];
             black.WaitFor(list + "\n");
-            // The Black phone has rank 8 in the bottom-left cell.
-            if (i == 0) { black.Send("show\n"); black.WaitFor("[ui] 8  @ 68 1275"); }
         }
         white.WaitFor("[label] Draw by repetition.");
+        // The Black phone has rank 8 in the bottom-left cell.
+        black.Send("show\n");
+        black.WaitFor("[ui] 8  @ 68 1275");
     }
 
     [Fact]

@@ -58,7 +58,9 @@ class Game
     public string Result, Reason;
     public bool Timed => Minutes > 0f;
     // Repetitions count from the starting position on.
-    public Game() => Seen.Add(string.Join(" ", Board.GetFen().Split(' ').Take(4)));
+    public Game() => See(Board.GetFen().Split(' '));
+    // Records a position for repetitions by its first four FEN fields.
+    public void See(string[] fen) => Seen.Add(string.Join(" ", fen.Take(4)));
     // The side to move's clock runs from White's first move on.
     public int Running => !Timed || Result != null || Moves.Count == 0 ? -1 : (int)Board.WhoseTurn;
     public long Left(int side) => Ms[side] - (side == Running ? (long)(DateTime.UtcNow - TurnStarted).TotalMilliseconds : 0);
@@ -200,7 +202,7 @@ static class ChessServer
         game.TurnStarted = DateTime.UtcNow;
         game.Moves.Add(uci);
         var fen = game.Board.GetFen().Split(' ');
-        game.Seen.Add(string.Join(" ", fen.Take(4)));
+        game.See(fen);
         var relay = new Message { t = "move", uci = uci, ply = game.Moves.Count };
         Clocks(game, relay);
         foreach (var seat in game.Seats) Send(seat, relay);
