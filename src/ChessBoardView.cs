@@ -463,9 +463,9 @@ public class ChessBoardView : MonoBehaviour
                 marker.File = (File)f;
                 marker.Rank = r;
                 var renderer = sq.GetComponent<Renderer>();
-                // Squares alternate by the parity of file index plus rank: an even sum takes the
-                // dark material.
-                renderer.sharedMaterial = (f + r) % 2 == 0 ? _darkMat : _lightMat;
+                // Squares alternate by the parity of file index plus rank: an odd sum takes the
+                // dark material, since the rank counts from 1, so a1 is dark.
+                renderer.sharedMaterial = (f + r) % 2 == 1 ? _darkMat : _lightMat;
                 _squareRenderers.Add(renderer);
             }
         }
@@ -983,7 +983,7 @@ public class ChessBoardView : MonoBehaviour
         Position square = null;
         foreach (var kv in _pieces)
             if (kv.Value == pawn) { square = kv.Key; break; }
-        var piece = square is not null ? ChessGameController.Instance?.Game?.GetPieceAt(square) : null;
+        var piece = square is not null ? ChessGameController.Instance?.ShownGame?.GetPieceAt(square) : null;
         // With nothing on that square the pawn visual is left in place.
         if (piece is null) return;
         // Colliders go first because Destroy is deferred; the pawn then takes no clicks for the

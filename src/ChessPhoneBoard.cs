@@ -225,7 +225,7 @@ public class ChessPhoneBoard : MonoBehaviour,
         {
             Place(_squares[i].rectTransform, Cell(i));
             Vector2Int cell = Cell(i);
-            _squares[i].color = (cell.x + cell.y) % 2 == (Flipped ? 1 : 0)
+            _squares[i].color = (cell.x + cell.y) % 2 == 0
                 ? ChessPhoneKit.DarkSquare
                 : ChessPhoneKit.LightSquare;
         }

@@ -574,9 +574,10 @@ public class ChessVrPanel : MonoBehaviour
         while (line.Length > CreditLineLength)
         {
             var cut = line.LastIndexOf(' ', CreditLineLength);
-            // When LastIndexOf finds no space (-1), or finds one only at index 0, the line is cut
-            // hard at 74 characters.
-            if (cut <= 0) cut = CreditLineLength;
+            // When LastIndexOf finds no space (-1), or finds one only within the first three
+            // characters where a continuation's indent stands, the line is cut hard at 74
+            // characters.
+            if (cut <= 2) cut = CreditLineLength;
             yield return line.Substring(0, cut);
             line = "   " + line.Substring(cut).TrimStart();
         }

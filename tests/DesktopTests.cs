@@ -9,10 +9,14 @@ public class DesktopTests
 {
     static ChessGameController Controller => ChessGameController.Instance;
 
+    static Color SquareColor(string square) => GameObject.Find("Square_" + square).GetComponent<Renderer>().sharedMaterial.color;
+
     [Fact]
     public void ClickedMoveIsPlayedSoundedAndAnsweredWhileWrongClicksAreRefused()
     {
         Game.Start();
+        // The plain board has a1 dark and b1 light.
+        Assert.True(SquareColor("a1").r < SquareColor("b1").r);
         Game.Line("button Skip");
         Game.Line("click e4");
         Assert.Equal("Empty square. Select one of your pieces.", Controller.Status);

@@ -1,3 +1,5 @@
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // The phone start (-chess-phone): taps and drags on the board, the promotion chooser, the menu's
@@ -19,5 +21,14 @@ public class PhoneTests
         Assert.Contains("[ui] Promote to", next);
         Assert.Contains("5. gxh8=N", next);
         Assert.Contains("[ui] 15 + 10 min", next);
+    }
+
+    [Fact]
+    public void FlippedPhoneBoardKeepsA1Dark()
+    {
+        var board = ChessPhoneBoard.Create(new GameObject("Canvas").transform);
+        board.SetFlipped(true);
+        // The first square is a1, now in the top-right cell.
+        Assert.Equal(ChessPhoneKit.DarkSquare, board.transform.Find("Squares").GetChild(0).GetComponent<Image>().color);
     }
 }

@@ -47,7 +47,9 @@ static class Runs
     }
 
     // A program of the test folder (the game, or the server stand-in) that is sent lines while it runs.
-    public static Session Start(string prefs, string program, params string[] args) => new Session(Process.Start(Info(null, prefs, program, args)));
+    public static Session Start(string prefs, string program, params string[] args) => Start(null, prefs, program, args);
+
+    public static Session Start(IDictionary<string, string> env, string prefs, string program, params string[] args) => new Session(Process.Start(Info(env, prefs, program, args)));
 
     static ProcessStartInfo Info(IDictionary<string, string> env, string prefs, string program, string[] args)
     {
