@@ -170,8 +170,8 @@ public class ChessCameraRig : MonoBehaviour
         Event e = Event.current;
 
         // keyboardControl is nonzero while an IMGUI control holds keyboard focus, so typing there
-        // does not move the camera.
-        if (e.isKey && GUIUtility.keyboardControl != 0)
+        // does not move the camera; a key-up still passes, so a key held before is let go.
+        if (e.type == EventType.KeyDown && GUIUtility.keyboardControl != 0)
         {
             return;
         }

@@ -180,6 +180,8 @@ public class ChessCoach : MonoBehaviour
             return;
         }
         _hintWanted = true;
+        // The key lets OnBoardChanged drop the question once a move is made before the answer.
+        _hintKey = CurrentKey;
         // A cached answer shows at once; otherwise Pump analyses the live position and calls
         // ShowHintIfReady when the result arrives.
         if (!ShowHintIfReady())

@@ -6,6 +6,7 @@
  * scales it from the board's transform, eases the fill toward the coach's value, updates the
  * number and turns it toward the main camera.
  */
+using System.Collections.Generic;
 using UnityEngine;
 
 // Stockfish's read of the game drawn beside the board: a thin vertical bar at the board's left edge
@@ -29,6 +30,8 @@ public class ChessEvalBarView : MonoBehaviour
     /// running LateUpdate.
     /// </summary>
     GameObject _visual;
+    /// <summary>The parts' own materials, destroyed with the bar.</summary>
+    readonly List<Material> _materials = new List<Material>();
 
     public static ChessEvalBarView Create(ChessBoardView board)
     {
@@ -64,6 +67,7 @@ public class ChessEvalBarView : MonoBehaviour
         // Each part gets its own new material rather than a shared one.
         var material = new Material(Shader.Find("Standard")) {color = color};
         material.SetFloat("_Glossiness", 0.4f);
+        _materials.Add(material);
         p.GetComponent<Renderer>().sharedMaterial = material;
         Collider col = p.GetComponent<Collider>();
         // Destroy only takes effect at the end of the frame, so the collider is disabled first to
@@ -71,6 +75,11 @@ public class ChessEvalBarView : MonoBehaviour
         col.enabled = false;
         Destroy(col);
         return p;
+    }
+
+    void OnDestroy()
+    {
+        foreach (var material in _materials) Destroy(material);
     }
 
     void LateUpdate()

@@ -681,6 +681,7 @@ public class ChessGameController : MonoBehaviour
         // _engineCts.
         CancelEngine();
         _engineCts = new CancellationTokenSource();
+        var token = _engineCts.Token;
         EngineThinking = true;
         SetStatus("Stockfish is thinking…");
         try
@@ -696,6 +697,8 @@ public class ChessGameController : MonoBehaviour
             // from the next engine move.
             var (_, elo, moveMs) = Levels[LevelIndex];
             var uci = await _engine.BestMoveAsync(Game.GetFen(), _uciHistory, moveMs, elo, _engineCts.Token);
+            // A take back or new game during the search leaves its answer unplayed.
+            token.ThrowIfCancellationRequested();
             // An empty answer or "(none)" means no move was given; the status says so and nothing
             // is played.
             if (string.IsNullOrEmpty(uci) || uci == "(none)")

@@ -500,12 +500,15 @@ public class ChessPalace : MonoBehaviour
         Object.Destroy(c);
     }
 
+    static Material s_FallbackWood;
+
     static Material FallbackWood()
     {
-        // Called on every BuildTable that lacks art wood, so each call makes a new material.
+        // Called on every BuildTable that lacks art wood; the material is made once and shared.
+        if (s_FallbackWood != null) return s_FallbackWood;
         var m = new Material(Shader.Find("Standard")) { color = new Color(0.32f, 0.18f, 0.1f) };
         m.SetFloat("_Glossiness", 0.35f);
-        return m;
+        return s_FallbackWood = m;
     }
 
     /// <summary>

@@ -168,13 +168,13 @@ public class ChessPhoneBoard : MonoBehaviour,
     /// <summary>On a new game, orients an online board and redraws it from scratch.</summary>
     void OnGameStarted()
     {
+        // Without this reset, a new game whose history is one longer than the old one would slide
+        // a piece on its first draw, also in the Refresh of a flip below.
+        _shownPlies = -1;
         // An online game sets Flipped to whether OnlineColor is Black; an offline game keeps the
         // orientation it last had.
         if (_controller != null && _controller.IsOnline)
             SetFlipped(_controller.OnlineColor == Player.Black);
-        // Without this reset, a new game whose history is one longer than the old one would slide
-        // a piece on its first draw.
-        _shownPlies = -1;
         Refresh();
     }
 

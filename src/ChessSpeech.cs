@@ -39,6 +39,7 @@ public class ChessSpeech : MonoBehaviour
             _controller.MovePlayed -= OnMovePlayed;
             _controller.GameEnded -= OnGameEnded;
         }
+        _say?.Dispose();
         if (Instance == this) Instance = null;
     }
 
@@ -95,6 +96,7 @@ public class ChessSpeech : MonoBehaviour
         {
             // Windows' speech synthesis through PowerShell; where it is missing, only a warning is logged.
             if (_say != null && !_say.HasExited) _say.Kill();
+            _say?.Dispose();
             var quoted = text.Replace("'", "").Replace("\"", "");
             var info = new ProcessStartInfo(
                 "powershell.exe",

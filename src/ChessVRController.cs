@@ -222,6 +222,9 @@ public class ChessVrController : ChessVrPointer
     protected override void OnDestroy()
     {
         base.OnDestroy();
+        // The model's two materials are its own, made in BuildModel.
+        if (_model != null)
+            foreach (var r in _model.GetComponentsInChildren<Renderer>()) Destroy(r.sharedMaterial);
         // Uses null-conditional calls because Init may never have run.
         foreach (var a in new[] { _position, _rotation, _aimPosition, _aimRotation, _tracked, _trigger, _grip, _stick, _menu })
             a?.Dispose();

@@ -198,8 +198,16 @@ public class ChessVrHand : ChessVrPointer
         }
         else
         {
-            // Losing tracking drops a held pinch without raising a press. If the fingers are still
-            // together when tracking returns, that counts as a new press.
+            // Losing tracking drops a held pinch without raising a press, and the tips and model
+            // show an open hand again. If the fingers are still together when tracking returns,
+            // that counts as a new press.
+            if (_pinching)
+            {
+                _joints[XRHandJointIDUtility.ToIndex(XRHandJointID.ThumbTip)].GetComponent<Renderer>().sharedMaterial = _skin;
+                _joints[XRHandJointIDUtility.ToIndex(XRHandJointID.IndexTip)].GetComponent<Renderer>().sharedMaterial = _skin;
+                if (_model != null)
+                    _model.SetPinching(false);
+            }
             _pinching = false;
         }
 
