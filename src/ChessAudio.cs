@@ -10,7 +10,7 @@
 using System.Collections.Generic;
 using ChessDotNet;
 using UnityEngine;
-using ValueTuple = System.ValueTuple<string, float>;
+using VolumeLevel = System.ValueTuple<string, float>;
 
 /// <summary>
 /// Sound layer observing the match: piece landings in world space timed to the
@@ -29,7 +29,7 @@ public class ChessAudio : MonoBehaviour
     /// <summary>
     /// Pairs of display name and AudioListener volume; the stored index picks one.
     /// </summary>
-    public static readonly ValueTuple[] Levels = { ("Off", 0f), ("Low", 0.35f), ("Medium", 0.7f), ("High", 1f) };
+    public static readonly VolumeLevel[] Levels = { ("Off", 0f), ("Low", 0.35f), ("Medium", 0.7f), ("High", 1f) };
     const string VolumePref = "chess.volume";
 
     /// <summary>
@@ -58,7 +58,7 @@ public class ChessAudio : MonoBehaviour
     /// </summary>
     float _nextTrackAt = -1f;
 
-    public static readonly ValueTuple[] MusicLevels =
+    public static readonly VolumeLevel[] MusicLevels =
         { ("Off", 0f), ("Quiet", 0.18f), ("Medium", 0.32f), ("Loud", 0.5f) };
     const string MusicPref = "chess.music";
     /// <summary>
@@ -98,7 +98,7 @@ public class ChessAudio : MonoBehaviour
         _roomTone = gameObject.AddComponent<AudioSource>();
         _roomTone.clip = RoomTone();
         _roomTone.loop = true;
-        _roomTone.volume = 0.05f;
+        _roomTone.volume = RoomToneVolume;
         _roomTone.Play();
 
         _music = gameObject.AddComponent<AudioSource>();
@@ -189,21 +189,21 @@ public class ChessAudio : MonoBehaviour
         if (_sounds == null) return;
         // The piece lands at the end of its glide.
         float at = Time.unscaledTime + ChessBoardView.GlideSeconds(move.OriginalPosition, move.NewPosition);
-        var at0 = SquareWorld(move.NewPosition);
+        var landingPoint = SquareWorld(move.NewPosition);
         // En passant counts as a capture, so it gets the heavier clip.
         bool capture = (type & (MoveType.Capture | MoveType.EnPassant)) != 0;
-        Schedule(at, capture ? Pick(_sounds.capture) : Pick(_sounds.place), at0, capture ? 0.9f : 0.75f,
+        Schedule(at, capture ? Pick(_sounds.capture) : Pick(_sounds.place), landingPoint, capture ? 0.9f : 0.75f,
             Random.Range(0.95f, 1.05f));
         // Castling sets the rook down too.
         if ((type & MoveType.Castling) != 0)
-            Schedule(at + 0.09f, Pick(_sounds.place), at0, 0.6f, Random.Range(1.0f, 1.08f));
+            Schedule(at + 0.09f, Pick(_sounds.place), landingPoint, 0.6f, Random.Range(1.0f, 1.08f));
         // Recorded so the clock press and the game result are timed after this landing.
         _lastLanding = at;
         var board = _controller.Game;
         // WhoseTurn is the side that must now move, which is the side the move may have checked;
         // checkmate is left to the result sound.
         if (board.IsInCheck(board.WhoseTurn) && !board.IsCheckmated(board.WhoseTurn))
-            Schedule(at + 0.08f, _sounds.check, at0, 0.55f);
+            Schedule(at + 0.08f, _sounds.check, landingPoint, 0.55f);
     }
 
     float _lastLanding;
@@ -312,7 +312,7 @@ public class ChessAudio : MonoBehaviour
         // tick sounds, and the next at 9.0 s.
         int second = Mathf.CeilToInt(t);
         // Ticks only for 0 < t ≤ 10, once per new second value.
-        if (t <= 0f || t > 10f || second == _lastTickSecond) return;
+        if (t <= 0f || t > LowTimeSeconds || second == _lastTickSecond) return;
         _lastTickSecond = second;
         Play(_sounds?.tick, volume: 0.5f);
     }
@@ -342,15 +342,15 @@ public class ChessAudio : MonoBehaviour
         source.PlayOneShot(clip, volume);
     }
 
-    int _lastPlace = -1;
+    int _lastPick = -1;
     AudioClip Pick(AudioClip[] clips)
     {
         if (clips == null || clips.Length == 0) return null;
         int i = Random.Range(0, clips.Length);
         // Avoids repeating the last index: with 3 clips, if 1 was last and 1 is drawn, 2 is used.
-        // _lastPlace is shared by every call.
-        if (clips.Length > 1 && i == _lastPlace) i = (i + 1) % clips.Length;
-        _lastPlace = i;
+        // _lastPick is shared by every call.
+        if (clips.Length > 1 && i == _lastPick) i = (i + 1) % clips.Length;
+        _lastPick = i;
         return clips[i];
     }
 

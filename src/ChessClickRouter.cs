@@ -6,9 +6,6 @@
  * RaycastPreferButtons are public and take any ray.
  */
 using UnityEngine;
-using GUIInput = UnityEngine.Input;
-using SInput = UnityEngine.Screen;
-using UPhysics = UnityEngine.Physics;
 
 /// <summary>
 /// Sends left clicks either to the HUD or, through a physics raycast from the main camera, to the board
@@ -29,7 +26,7 @@ public class ChessClickRouter : MonoBehaviour
         Vector2 p = e.mousePosition;
         // IMGUI's y runs down from the top of the screen and Screen's up from the bottom, so y is
         // flipped before the HUD test and the ray.
-        LastClick = Route(new Vector2(p.x, SInput.height - p.y));
+        LastClick = Route(new Vector2(p.x, Screen.height - p.y));
     }
 
     /// <summary>One place to decide what a click means. The HUD wins, then whatever the ray hits.</summary>
@@ -63,7 +60,7 @@ public class ChessClickRouter : MonoBehaviour
     /// <summary>The nearest collider along the ray, up to 1000 units away.</summary>
     public static bool Raycast(Ray ray, out RaycastHit hit)
     {
-        return UPhysics.Raycast(ray, out hit, 1000f);
+        return Physics.Raycast(ray, out hit, 1000f);
     }
 
     /// <summary>
@@ -82,11 +79,11 @@ public class ChessClickRouter : MonoBehaviour
         }
 
         // Pieces can stand in front of a button, so search the whole ray for a button instead.
-        int count = UPhysics.RaycastNonAlloc(ray, s_Hits, 1000f);
+        int count = Physics.RaycastNonAlloc(ray, s_Hits, 1000f);
         float buttonDist = float.MaxValue;
-        // pieceDist holds the nearest hit that is neither a button nor a piece, such as the board.
+        // blockerDist holds the nearest hit that is neither a button nor a piece, such as the board.
         // Only that kind of hit can hide a button.
-        float pieceDist = float.MaxValue;
+        float blockerDist = float.MaxValue;
         int pick = -1;
         for (int i = 0; i < count; i++)
         {
@@ -101,13 +98,13 @@ public class ChessClickRouter : MonoBehaviour
             }
             else if (c.GetComponentInParent<ChessPiecePick>() == null)
             {
-                pieceDist = Mathf.Min(pieceDist, s_Hits[i].distance);
+                blockerDist = Mathf.Min(blockerDist, s_Hits[i].distance);
             }
         }
 
         // With a piece at 3, a button at 5 and the board at 6, the button is taken. With the board
         // at 4, the piece hit stays. Either way the ray has hit something, so the result is true.
-        if (pick >= 0 && buttonDist < pieceDist)
+        if (pick >= 0 && buttonDist < blockerDist)
         {
             hit = s_Hits[pick];
         }
