@@ -569,7 +569,6 @@ public class ChessBoardView : MonoBehaviour
         // frame.
         if (renderers.Length == 0)
         {
-            StripColliders(board);
             Destroy(board);
             return false;
         }
@@ -670,11 +669,11 @@ public class ChessBoardView : MonoBehaviour
             }
             // d4's centre, half a square from the grid centre, falls inside one square instead of
             // on the corner where four meet.
-            if (ProbeSquare(transform.TransformPoint(SquareToLocal(new Position(File.D, 4))), probes, out var centre))
+            if (ProbeSquare(transform.TransformPoint(SquareToLocal(new Position(File.D, 4))), probes, out var centreHit))
             {
                 // Height of the probed surface above the grid plane; positive when the squares
                 // stand above it.
-                surfaceY = centre.point.y - center.y;
+                surfaceY = centreHit.point.y - center.y;
             }
             // The probes are only for measuring; they are disabled and removed so they take no
             // later clicks.
@@ -775,10 +774,10 @@ public class ChessBoardView : MonoBehaviour
         // after RebuildArt. Pieces then appear without popping in.
         var firstSync = stale.Count == 0 && _pieces.Count == 0;
         // Longest glide of this refresh; captures are timed against it.
-        var transitAt = 0f;
+        var longestGlide = 0f;
 
         // Fresh squares for which no spare of the same kind was found.
-        var moving = new List<Position>();
+        var unmatched = new List<Position>();
         foreach (var to in fresh)
         {
             var kind = KindOf(current[to]);
@@ -787,12 +786,12 @@ public class ChessBoardView : MonoBehaviour
             var from = Nearest(spare, to, k => k == kind);
             if (from is null)
             {
-                moving.Add(to);
+                unmatched.Add(to);
                 continue;
             }
             // Capture example exd5: the e4 pawn glides to d5 in 0.22 + 0.07 × 1.414, about 0.32 s,
             // and the black pawn left at d5 is captured after 0.7 × 0.32, about 0.22 s.
-            transitAt = Mathf.Max(transitAt, Glide(spare[from].Go, from, to, current[to], null));
+            longestGlide = Mathf.Max(longestGlide, Glide(spare[from].Go, from, to, current[to], null));
             _pieces[to] = spare[from].Go;
             _kinds[to] = kind;
             spare.Remove(from);
@@ -801,7 +800,7 @@ public class ChessBoardView : MonoBehaviour
         // A promoted piece comes from a spare pawn of the same owner, which
         // glides over and is swapped for the new piece on arrival. Anything
         // else is created on its square.
-        foreach (var to in moving)
+        foreach (var to in unmatched)
         {
             var piece = current[to];
             var kind = KindOf(piece);
@@ -811,7 +810,7 @@ public class ChessBoardView : MonoBehaviour
             if (from is not null)
             {
                 var pawn = spare[from].Go;
-                transitAt = Mathf.Max(transitAt, Glide(pawn, from, to, piece, () => SwapPromoted(pawn)));
+                longestGlide = Mathf.Max(longestGlide, Glide(pawn, from, to, piece, () => SwapPromoted(pawn)));
                 _pieces[to] = pawn;
                 // The new kind is recorded at once even though the visual is still the pawn, so
                 // the next Refresh does not treat e8 as changed.
@@ -828,7 +827,7 @@ public class ChessBoardView : MonoBehaviour
 
         // Removed units are captured once the mover is most of the way there.
         foreach (var departed in spare.Values)
-            departed.Go.GetComponent<ChessPieceMover>().Capture(delay: transitAt * 0.7f);
+            departed.Go.GetComponent<ChessPieceMover>().Capture(delay: longestGlide * 0.7f);
 
         // Lift the selected piece.
         foreach (var kv in _pieces)
@@ -862,7 +861,7 @@ public class ChessBoardView : MonoBehaviour
         {
             // A capture is a target holding a piece, or a pawn changing file, which also covers en
             // passant onto an empty square, e.g. e5xd6.
-            var capture = !(game.GetPieceAt(move.NewPosition) is null) ||
+            var capture = game.GetPieceAt(move.NewPosition) is not null ||
                           (game.GetPieceAt(move.OriginalPosition) is Pawn && move.OriginalPosition.File != move.NewPosition.File);
             AddHighlight(move.NewPosition, capture ? _ringMat : _dotMat, 1f, 0.022f);
         }

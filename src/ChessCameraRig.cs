@@ -105,8 +105,8 @@ public class ChessCameraRig : MonoBehaviour
         }
         // After White moves, Black is next and sits at yaw 180. From a target of 350,
         // DeltaAngle(350, 180) is -170, so the target becomes 180.
-        float faceUs = mover == ChessDotNet.Player.White ? 180f : 0f;
-        _targetYaw += Mathf.DeltaAngle(_targetYaw, faceUs);
+        float nextSideYaw = mover == ChessDotNet.Player.White ? 180f : 0f;
+        _targetYaw += Mathf.DeltaAngle(_targetYaw, nextSideYaw);
     }
 
     public void ResetView()

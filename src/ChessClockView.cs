@@ -143,7 +143,7 @@ public class ChessClockView : MonoBehaviour
     {
         var faceNearEnd = -Depth / 2;
         Part(PrimitiveType.Cube, label + " Face", new Vector3(x, 0.0385f, faceNearEnd - 0.001f),
-            new Vector3(0.062f, FaceOffset, 0.002f), material);
+            new Vector3(0.062f, 0.042f, 0.002f), material);
         var readout = ChessVrText.Create(transform, "", new Vector3(x, 0.0385f, faceNearEnd - 0.0025f), 0.022f, TextAnchor.MiddleCenter);
         var labelText = ChessVrText.Create(transform, label, new Vector3(x, 0.0119f, faceNearEnd - 0.0015f), 0.007f, TextAnchor.MiddleCenter);
         labelText.color = new Color(0.85f, 0.75f, 0.5f);
@@ -221,18 +221,18 @@ public class ChessClockView : MonoBehaviour
         var board = _board.transform;
         // Multiplier from clock metres to board-local units; a larger SizeFactor gives a smaller
         // multiplier.
-        var universe = 17.777779f / _board.SizeFactor;
-        var gap = GapMeters * universe;
+        var metresToLocal = 17.777779f / _board.SizeFactor;
+        var gap = GapMeters * metresToLocal;
         var leftHanded = ChessSettings.LeftHanded;
         // Beside the board on the dominant hand's side, standing at the board's base.
-        var past = _board.HalfWidthLocal + gap + _depth / 2 * universe;
+        var past = _board.HalfWidthLocal + gap + _depth / 2 * metresToLocal;
         // Measured from x = 4: e.g. HalfWidthLocal 5, gap 0.1 and a half-depth term of 0.2 give
         // past 5.3, so x is 9.3 right-handed and -1.3 left-handed.
         var local = new Vector3((leftHanded ? 4 - past : 4 + past), _board.BottomLocalY, 4);
         transform.SetPositionAndRotation(board.TransformPoint(local),
                 rotation: board.rotation * Quaternion.Euler(0, 90, 0));
         // Uniform world scale: the board's world x scale times the same multiplier.
-        var world = board.lossyScale.x * universe;
+        var world = board.lossyScale.x * metresToLocal;
         // Mirrored along z for left-handed play.
         transform.localScale = new Vector3(world, world, leftHanded ? -world : world);
         // Flip the top readouts whenever the mirroring changes.
@@ -262,9 +262,9 @@ public class ChessClockView : MonoBehaviour
         SetHands(_blackMinute, _blackHour, on ? _clock.BlackSeconds : 0f);
         // Frame-rate independent easing: at 72 fps, dt ≈ 0.0139 covers about 0.29 of the remaining
         // distance per frame, so a button has nearly settled after about 0.2 s.
-        var up = 1f - Mathf.Exp(-25f * Time.unscaledDeltaTime);
-        _whiteButtonUp = Mathf.Lerp(_whiteButtonUp, running == Player.White ? 1f : 0f, up);
-        _blackButtonUp = Mathf.Lerp(_blackButtonUp, running == Player.Black ? 1f : 0f, up);
+        var ease = 1f - Mathf.Exp(-25f * Time.unscaledDeltaTime);
+        _whiteButtonUp = Mathf.Lerp(_whiteButtonUp, running == Player.White ? 1f : 0f, ease);
+        _blackButtonUp = Mathf.Lerp(_blackButtonUp, running == Player.Black ? 1f : 0f, ease);
         SetButton(_whiteButton, _whiteButtonY, _whiteButtonUp);
         SetButton(_blackButton, _blackButtonY, _blackButtonUp);
     }

@@ -35,8 +35,7 @@ public class ChessEvalBarView : MonoBehaviour
 
     public static ChessEvalBarView Create(ChessBoardView board)
     {
-        var go = new GameObject("Eval Bar");
-        var view = go.AddComponent<ChessEvalBarView>();
+        var view = new GameObject("Eval Bar").AddComponent<ChessEvalBarView>();
         view._board = board;
         view.Build();
         return view;
@@ -118,11 +117,11 @@ public class ChessEvalBarView : MonoBehaviour
         Camera cam = Camera.main;
         if (cam != null)
         {
-            var toHouse = cam.transform.position - _text.transform.position;
+            var toCamera = cam.transform.position - _text.transform.position;
             // Flattening the direction keeps the label upright; the length check skips a near-zero
             // vector when the camera is straight above or below it.
-            toHouse.y = 0f;
-            if (toHouse.sqrMagnitude > 1e-6f) _text.transform.rotation = Quaternion.LookRotation(-toHouse.normalized, Vector3.up);
+            toCamera.y = 0f;
+            if (toCamera.sqrMagnitude > 1e-6f) _text.transform.rotation = Quaternion.LookRotation(-toCamera.normalized, Vector3.up);
         }
     }
 }

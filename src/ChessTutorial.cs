@@ -146,10 +146,10 @@ public class ChessTutorial : MonoBehaviour
         if (!Showing || _controller == null) return;
 
         Wait wait = Steps[_index].Wait;
-        // played is true for a move by a human side, so a Move step needs the player's own move
+        // byHuman is true for a move by a human side, so a Move step needs the player's own move
         // and a Reply step needs the other side's.
-        bool played = _controller.IsHumanSide(move.Player);
-        if ((wait == Wait.Move && played) || (wait == Wait.Reply && !played)) Next();
+        bool byHuman = _controller.IsHumanSide(move.Player);
+        if ((wait == Wait.Move && byHuman) || (wait == Wait.Reply && !byHuman)) Next();
     }
 
     void Update()

@@ -136,11 +136,11 @@ public abstract class ChessVrPointer : MonoBehaviour
     {
         var controller = ChessGameController.Instance;
         var board = FindAnyObjectByType<ChessBoardView>();
-        bool point = TryGetGrabPoint(out var local);
+        bool hasPoint = TryGetGrabPoint(out var local);
         Vector3 at = ToWorld(local);
         if (_held == null)
         {
-            if (!point || !GrabPressedThisFrame || controller == null || board == null) return false;
+            if (!hasPoint || !GrabPressedThisFrame || controller == null || board == null) return false;
             ChessPiecePick nearest = null;
             float best = GrabReach;
             foreach (var pick in FindObjectsByType<ChessPiecePick>())
@@ -155,8 +155,8 @@ public abstract class ChessVrPointer : MonoBehaviour
             _held.Held = true;
             Haptic(0.3f, 0.04f);
         }
-        var square = point ? SquareUnder(at) : null;
-        if (!GrabHeld || !point)
+        var square = hasPoint ? SquareUnder(at) : null;
+        if (!GrabHeld || !hasPoint)
         {
             Drop(square);
             return true;
