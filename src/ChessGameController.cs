@@ -41,7 +41,7 @@ public class ChessGameController : MonoBehaviour
 
     // engine levels: the name shown to the player and the two strength
     // settings handed to the engine.
-    public static readonly (string Name, int Elo, int MoveMs)[] Levels =
+    public static readonly (string Name, int SkillLevel, int MoveMs)[] Levels =
     {
         ("Beginner",    0,  1),
         ("Easy",        4,  4),
@@ -695,8 +695,8 @@ public class ChessGameController : MonoBehaviour
             }
             // Reads the level when the search starts, so a level changed by CycleLevel applies
             // from the next engine move.
-            var (_, elo, moveMs) = Levels[LevelIndex];
-            var uci = await _engine.BestMoveAsync(Game.GetFen(), _uciHistory, moveMs, elo, _engineCts.Token);
+            var (_, skillLevel, moveMs) = Levels[LevelIndex];
+            var uci = await _engine.BestMoveAsync(Game.GetFen(), _uciHistory, moveMs, skillLevel, _engineCts.Token);
             // A take back or new game during the search leaves its answer unplayed.
             token.ThrowIfCancellationRequested();
             // An empty answer or "(none)" means no move was given; the status says so and nothing

@@ -616,25 +616,25 @@ public class ChessHud : MonoBehaviour
         bool enabled = GUI.enabled;
         // Matchmaking buttons and the join-code field are disabled unless CanStart is true.
         GUI.enabled = online.CanStart;
-        Rect row1 = Row(content, 2);
+        Rect matchRow = Row(content, 2);
         // Example: (332 - 6) / 2 = 163 units per button.
-        float half = (row1.width - 6f) / 2f;
-        if (Button(new Rect(row1.x, row1.y, half, 28f), "Quick match"))
+        float half = (matchRow.width - 6f) / 2f;
+        if (Button(new Rect(matchRow.x, matchRow.y, half, 28f), "Quick match"))
         {
             online.QuickMatch();
         }
-        if (Button(new Rect(row1.x + half + 6f, row1.y, half, 28f), "Create game"))
+        if (Button(new Rect(matchRow.x + half + 6f, matchRow.y, half, 28f), "Create game"))
         {
             online.CreateGame();
         }
 
-        Rect row2 = Row(content, 3);
-        Label(new Rect(row2.x, row2.y + 4f, 60f, row2.height), "Code");
+        Rect codeRow = Row(content, 3);
+        Label(new Rect(codeRow.x, codeRow.y + 4f, 60f, codeRow.height), "Code");
         // The field limits input to 4 characters, then non-digits are dropped on each pass.
         // Example: "12a4" is stored as "124".
-        _joinCode = new string(GUI.TextField(S(new Rect(row2.x + 62f, row2.y, 80f, row2.height)),
+        _joinCode = new string(GUI.TextField(S(new Rect(codeRow.x + 62f, codeRow.y, 80f, codeRow.height)),
             _joinCode, 4, s_TextField).Where(char.IsDigit).ToArray());
-        if (Button(new Rect(row2.x + 148f, row2.y, 90f, 28f), "Join"))
+        if (Button(new Rect(codeRow.x + 148f, codeRow.y, 90f, 28f), "Join"))
         {
             online.JoinGame(_joinCode);
         }
@@ -689,12 +689,12 @@ public class ChessHud : MonoBehaviour
     private void DrawOnlineList(Rect content, ChessOnline online)
     {
         // True for the leaderboard, false for the player's game history.
-        bool board = online.ListShown == ChessOnline.ListKind.Leaderboard;
+        bool leaderboard = online.ListShown == ChessOnline.ListKind.Leaderboard;
         Label(new Rect(content.x, content.y + 4f, content.width - 170f, 24f),
-            board ? "Leaderboard" : "My games");
+            leaderboard ? "Leaderboard" : "My games");
         if (Button(new Rect(content.xMax - 164f, content.y, 80f, 26f), "Refresh"))
         {
-            if (board)
+            if (leaderboard)
             {
                 online.LoadLeaderboard();
             }
@@ -709,7 +709,7 @@ public class ChessHud : MonoBehaviour
         }
         Label(new Rect(content.x, content.y + 30f, content.width, 20f), online.ProfileLine, s_Small);
 
-        string[] lines = board
+        string[] lines = leaderboard
             ? online.Leaders.Select(ChessOnline.Describe).ToArray()
             : online.History.Select(ChessOnline.Describe).ToArray();
         Rect viewport = new Rect(content.x, content.y + 54f, content.width, content.height - 54f);
@@ -730,7 +730,7 @@ public class ChessHud : MonoBehaviour
         {
             // Lines are built from Leaders in order, so index i matches. On the leaderboard, the
             // row whose name equals the trimmed player name is bold.
-            bool mine = board && online.Leaders[i].name == online.PlayerName.Trim();
+            bool mine = leaderboard && online.Leaders[i].name == online.PlayerName.Trim();
             Label(new Rect(0f, i * lineHeight, inner.width, lineHeight), lines[i], mine ? boldStyle : lineStyle);
         }
         GUI.EndScrollView();

@@ -49,15 +49,15 @@ public static class ChessSceneBuilder
         fillLight.color = new Color(0.75f, 0.85f, 1f);
         fill.transform.rotation = Quaternion.Euler(18f, 120f, 0f);
 
-        var cam = new GameObject("Main Camera") { tag = "MainCamera" };
-        var camera = cam.AddComponent<Camera>();
+        var camGo = new GameObject("Main Camera") { tag = "MainCamera" };
+        var camera = camGo.AddComponent<Camera>();
         camera.clearFlags = CameraClearFlags.SolidColor;
         camera.backgroundColor = new Color(0.18f, 0.22f, 0.28f);
         camera.fieldOfView = 42f;
-        cam.AddComponent<AudioListener>();
-        cam.transform.position = new Vector3(4f, 11.26f, -2.5f);
-        cam.transform.rotation = Quaternion.Euler(60f, 0f, 0f);
-        var rig = cam.AddComponent<ChessCameraRig>();
+        camGo.AddComponent<AudioListener>();
+        camGo.transform.position = new Vector3(4f, 11.26f, -2.5f);
+        camGo.transform.rotation = Quaternion.Euler(60f, 0f, 0f);
+        var rig = camGo.AddComponent<ChessCameraRig>();
         rig.Board = board.GetComponent<ChessBoardView>();
         if (ChessPlatform.IsVr) ChessVrManager.Create(rig.Board, camera);
 

@@ -23,12 +23,12 @@ public class ChessVrManager : MonoBehaviour
     public bool Placing { get; private set; }
     /// <summary>How far the table has been moved from its real height, in metres.</summary>
     public float TableRaise { get; private set; }
-    public float BoardSize => BoardSizes[_size];
+    public float BoardSize => BoardSizes[_sizeIndex];
 
     ChessBoardView _board;
     Camera _head;
     Color _background;
-    int _size = 1;
+    int _sizeIndex = 1;
     readonly List<(ChessVrController controller, ChessVrHand hand)> _pointers = new List<(ChessVrController, ChessVrHand)>();
 
     void Awake() => Instance = this;
@@ -127,7 +127,7 @@ public class ChessVrManager : MonoBehaviour
     /// <summary>Steps through the board sizes, keeping the board's underside where it is.</summary>
     public void StepBoardSize(int step)
     {
-        _size = Mathf.Clamp(_size + step, 0, BoardSizes.Length - 1);
+        _sizeIndex = Mathf.Clamp(_sizeIndex + step, 0, BoardSizes.Length - 1);
         Vector3 bottom = _board.BottomCenterWorld;
         _board.transform.localScale = Vector3.one * TableScale * BoardSize;
         _board.transform.position += bottom - _board.BottomCenterWorld;

@@ -185,37 +185,37 @@ public class ChessVrPanel : MonoBehaviour
         _hint.color = new Color(0.75f, 0.78f, 0.85f);
 
         // The time-control row sits lowest; the rows above it stack upward.
-        const float top = -0.177f;
+        const float timeRow = -0.177f;
         // Cycles the clock forward one time control; does nothing if there is no clock instance.
-        ChessVrButton.Create(main, "Game time >", new Vector3(-0.15f, top, 0f),
+        ChessVrButton.Create(main, "Game time >", new Vector3(-0.15f, timeRow, 0f),
             new Vector2(0.13f, 0.036f), () => ChessClock.Instance?.CycleTimeControl(1));
-        _clockChoice = ChessVrText.Create(main, "", new Vector3(-0.07f, top, 0f), 0.011f, TextAnchor.MiddleLeft);
+        _clockChoice = ChessVrText.Create(main, "", new Vector3(-0.07f, timeRow, 0f), 0.011f, TextAnchor.MiddleLeft);
         _clockChoice.color = new Color(0.75f, 0.78f, 0.85f);
 
         // Rows are 0.046 apart, built from the bottom up: -0.177 (time), -0.131 (opponent/level),
         // -0.085 (board/pieces), -0.039 (six main buttons), 0.007 (hint row).
-        var row3 = top + 0.046f;
+        var opponentRow = timeRow + 0.046f;
         // Flips between two-player and engine play. The null-conditional skips the whole call,
         // argument included, when there is no controller.
-        ChessVrButton.Create(main, "Opponent >", new Vector3(-0.15f, row3, 0f),
+        ChessVrButton.Create(main, "Opponent >", new Vector3(-0.15f, opponentRow, 0f),
             new Vector2(0.13f, 0.036f), () =>
                 ChessGameController.Instance?.SetTwoPlayer(!ChessGameController.Instance.TwoPlayer));
-        _modeChoice = ChessVrText.Create(main, "", new Vector3(0f, row3, 0f), 0.009f, TextAnchor.MiddleCenter);
+        _modeChoice = ChessVrText.Create(main, "", new Vector3(0f, opponentRow, 0f), 0.009f, TextAnchor.MiddleCenter);
         _modeChoice.color = new Color(0.75f, 0.78f, 0.85f);
-        ChessVrButton.Create(main, "Level >", new Vector3(0.15f, row3, 0f), new Vector2(0.13f, 0.036f),
+        ChessVrButton.Create(main, "Level >", new Vector3(0.15f, opponentRow, 0f), new Vector2(0.13f, 0.036f),
             () => ChessGameController.Instance?.CycleLevel(1));
 
-        var row4 = row3 + 0.046f;
-        ChessVrButton.Create(main, "Board >", new Vector3(-0.15f, row4, 0f), new Vector2(0.13f, 0.036f),
+        var artRow = opponentRow + 0.046f;
+        ChessVrButton.Create(main, "Board >", new Vector3(-0.15f, artRow, 0f), new Vector2(0.13f, 0.036f),
             () => ChessArtSet.Load()?.CycleBoard(1));
-        _artChoice = ChessVrText.Create(main, "", new Vector3(0f, row4, 0f), 0.009f, TextAnchor.MiddleCenter);
+        _artChoice = ChessVrText.Create(main, "", new Vector3(0f, artRow, 0f), 0.009f, TextAnchor.MiddleCenter);
         _artChoice.color = new Color(0.75f, 0.78f, 0.85f);
-        ChessVrButton.Create(main, "Pieces >", new Vector3(0.15f, row4, 0f), new Vector2(0.13f, 0.036f),
+        ChessVrButton.Create(main, "Pieces >", new Vector3(0.15f, artRow, 0f), new Vector2(0.13f, 0.036f),
             () => ChessArtSet.Load()?.CyclePieceSet(1));
 
-        // The sub-pages are handed row2 (-0.039) as their top button row, so their first row lines
+        // The sub-pages are handed mainRow (-0.039) as their top button row, so their first row lines
         // up with this one.
-        var row2 = row4 + 0.046f;
+        var mainRow = artRow + 0.046f;
         var w = new Vector2(0.076f, 0.036f);
         // Six centres about 0.0835 apart, symmetric around 0; with 0.076-wide buttons this leaves
         // a gap of roughly 7.5 mm between neighbours.
@@ -223,42 +223,42 @@ public class ChessVrPanel : MonoBehaviour
         {
             -0.2085f, -0.125f, -0.0417f, 0.0417f, 0.125f, 0.2085f
         };
-        ChessVrButton.Create(main, "New game", new Vector3(col[0], row2, 0f), w,
+        ChessVrButton.Create(main, "New game", new Vector3(col[0], mainRow, 0f), w,
             () => ChessGameController.Instance?.NewGame());
-        ChessVrButton.Create(main, "Online", new Vector3(col[1], row2, 0f), w,
+        ChessVrButton.Create(main, "Online", new Vector3(col[1], mainRow, 0f), w,
             () => ShowOnline(true));
-        ChessVrButton.Create(main, "Comfort", new Vector3(col[2], row2, 0f), w,
+        ChessVrButton.Create(main, "Comfort", new Vector3(col[2], mainRow, 0f), w,
             () => ShowPage(_comfortPage));
-        ChessVrButton.Create(main, "Settings", new Vector3(col[3], row2, 0f), w,
+        ChessVrButton.Create(main, "Settings", new Vector3(col[3], mainRow, 0f), w,
             () => ShowPage(_settingsPage));
-        ChessVrButton.Create(main, "Flip side", new Vector3(col[4], row2, 0f), w,
+        ChessVrButton.Create(main, "Flip side", new Vector3(col[4], mainRow, 0f), w,
             () => ChessVrManager.Instance?.TurnAroundBoard(180f));
-        ChessVrButton.Create(main, "Quit", new Vector3(col[5], row2, 0f), w,
+        ChessVrButton.Create(main, "Quit", new Vector3(col[5], mainRow, 0f), w,
             ChessHud.QuitGame);
 
         // Six buttons on one row need smaller labels to stay legible.
         foreach (var text in main.GetComponentsInChildren<TextMesh>())
         {
             // Exact float comparison works here because each button's label is a child of the
-            // button, and the button's localPosition.y was set from this same row2 value. Labels
+            // button, and the button's localPosition.y was set from this same mainRow value. Labels
             // on other rows, and the hint text whose parent is the page at y = 0, fail the test.
-            if (text.transform.parent.localPosition.y == row2)
+            if (text.transform.parent.localPosition.y == mainRow)
                 text.transform.localScale *= 0.85f;
         }
 
-        var row5 = row2 + 0.046f;
+        var hintRow = mainRow + 0.046f;
         var wide = new Vector2(0.105f, 0.036f);
         float[] cols =
         {
             -0.18f, -0.06f, 0.06f, 0.18f
         };
-        _hintButton = ChessVrButton.Create(main, "Hint", new Vector3(cols[0], row5, 0f), wide,
+        _hintButton = ChessVrButton.Create(main, "Hint", new Vector3(cols[0], hintRow, 0f), wide,
             () => ChessCoach.Instance?.Hint());
-        _takeBackButton = ChessVrButton.Create(main, "Take back", new Vector3(cols[1], row5, 0f), wide,
+        _takeBackButton = ChessVrButton.Create(main, "Take back", new Vector3(cols[1], hintRow, 0f), wide,
             () => ChessGameController.Instance?.TakeBack());
         // Only the label of this button is kept, since Update has to rewrite it to show the
         // current eval-bar state.
-        _evalLabel = ChessVrButton.Create(main, "Eval bar: on", new Vector3(cols[2], row5, 0f), wide, () =>
+        _evalLabel = ChessVrButton.Create(main, "Eval bar: on", new Vector3(cols[2], hintRow, 0f), wide, () =>
         {
             var coach = ChessCoach.Instance;
             if (coach != null) coach.EvalBarOn = !coach.EvalBarOn;
@@ -266,14 +266,14 @@ public class ChessVrPanel : MonoBehaviour
         // The toggle text is longer than the other labels on this row, so it is shrunk to fit the
         // 0.105-wide button.
         _evalLabel.transform.localScale *= 0.85f;
-        _reviewButton = ChessVrButton.Create(main, "Review", new Vector3(cols[3], row5, 0f), wide,
+        _reviewButton = ChessVrButton.Create(main, "Review", new Vector3(cols[3], hintRow, 0f), wide,
             () => ChessCoach.Instance?.StartReview());
 
         // Pages.
-        BuildOnlinePage(left, row2);
-        BuildReviewPage(left, row2);
-        BuildComfortPage(left, row2, recenter);
-        BuildSettingsPage(left, row2);
+        BuildOnlinePage(left, mainRow);
+        BuildReviewPage(left, mainRow);
+        BuildComfortPage(left, mainRow, recenter);
+        BuildSettingsPage(left, mainRow);
 
         // The promotion pick, where it's needed.
         _promotionRow = new GameObject("Promotion");
@@ -787,12 +787,12 @@ public class ChessVrPanel : MonoBehaviour
         var online = ChessOnline.Instance;
         if (online == null || !_listPage.activeSelf) return;
 
-        var board = online.ListShown != ChessOnline.ListKind.History;
-        SetText(_listTitle, (board ? "Leaderboard" : "My games") + "\nYou: " + online.ProfileLine);
+        var leaderboard = online.ListShown != ChessOnline.ListKind.History;
+        SetText(_listTitle, (leaderboard ? "Leaderboard" : "My games") + "\nYou: " + online.ProfileLine);
         string text;
         if (!string.IsNullOrEmpty(online.ListStatus))
             text = Wrap(online.ListStatus, 70);
-        else if (board)
+        else if (leaderboard)
             text = string.Join("\n", online.Leaders.Take(ListLines).Select(ChessOnline.Describe));
         else
             text = string.Join("\n", online.History.Take(ListLines).Select(ChessOnline.Describe));
@@ -1166,15 +1166,15 @@ public class ChessVrPanel : MonoBehaviour
 
         if (ChessGameController.Instance != null)
         {
-            var game = ChessGameController.Instance;
+            var controller = ChessGameController.Instance;
             // Online takes priority over engine play; a game that is neither is shown as two
             // players on one headset.
-            var mode = game.IsOnline ? "Online game"
-                : game.PlaysEngine ? $"Stockfish\n{game.LevelName}" : "Two players\n(same headset)";
+            var mode = controller.IsOnline ? "Online game"
+                : controller.PlaysEngine ? $"Stockfish\n{controller.LevelName}" : "Two players\n(same headset)";
             if (_modeChoice.text != mode) _modeChoice.text = mode;
 
-            var title = game.IsOnline ? $"Gambit  ·  Online as {game.OnlineColor}"
-                : game.PlaysEngine ? $"Gambit  ·  Stockfish ({game.LevelName})" : "Gambit  ·  Two players";
+            var title = controller.IsOnline ? $"Gambit  ·  Online as {controller.OnlineColor}"
+                : controller.PlaysEngine ? $"Gambit  ·  Stockfish ({controller.LevelName})" : "Gambit  ·  Two players";
             if (_title.text != title) _title.text = title;
         }
 

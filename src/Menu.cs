@@ -165,7 +165,7 @@ public partial class ChessPhoneUI
             ChessPhoneKit.Span(ChessPhoneKit.Label("Label", nameRow, "Your name", 38, ChessPhoneKit.TextColor,
                 TextAnchor.MiddleLeft, FontStyle.Normal).rectTransform, 0f, 0f, 0f, 300f, 0f);
             // Names are limited to 20 characters.
-            _name = Field(nameRow, "Name", InputField.ContentType.Standard, 20);
+            _name = Field(nameRow, "Name", InputField.ContentType.Standard, ChessOnline.MaxNameLength);
             ChessPhoneKit.Span((RectTransform)_name.transform, 0f, 1f, 300f, 0f, 8f);
             // Blank names are ignored. The field keeps showing them until Update, once the field
             // loses focus, writes PlayerName back.
@@ -214,13 +214,13 @@ public partial class ChessPhoneUI
 
             _list = ChessPhoneKit.Label("List", page, "", 32, ChessPhoneKit.TextColor,
                 TextAnchor.UpperLeft, fontStyle: FontStyle.Normal);
-            var listRectSetup = _list.rectTransform;
-            listRectSetup.anchorMin = new Vector2(0f, 0f);
-            listRectSetup.anchorMax = new Vector2(1f, 1f);
-            listRectSetup.offsetMin = new Vector2(0f, 0f);
+            var listRect = _list.rectTransform;
+            listRect.anchorMin = new Vector2(0f, 0f);
+            listRect.anchorMax = new Vector2(1f, 1f);
+            listRect.offsetMin = new Vector2(0f, 0f);
             // The list fills the page from the bottom up to 880 units below the top, just under
             // the list buttons, which end at 860.
-            listRectSetup.offsetMax = new Vector2(0f, -880f);
+            listRect.offsetMax = new Vector2(0f, -880f);
         }
 
         static InputField Field(Transform parent, string name, InputField.ContentType type, int limit)
