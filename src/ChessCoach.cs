@@ -235,8 +235,7 @@ public class ChessCoach : MonoBehaviour
         // Without a cached result the previous eval stays shown.
         if (!_cache.TryGetValue(Key(moves, ply), out var result)) return;
         HasEval = true;
-        var white = WhiteChance(result, ply);
-        EvalBar = white;
+        EvalBar = WhiteChance(result, ply);
         EvalText = Format(result, ply);
     }
 

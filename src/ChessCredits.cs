@@ -35,7 +35,7 @@ public static class ChessCredits
     public static readonly Credit[] BuiltIn = new[]
     {
         new Credit("Chess engine: Stockfish 17", "the Stockfish developers", "GPL v3",
-            "https://github.com/official-stockfish/Stockfish/tree/sf_17", phone: true),
+            StockfishSource, phone: true),
         new Credit("Chess rules: ChessDotNet", "ProgramFOX", "MIT", "https://github.com/ProgramFOX/Chess.NET", phone: true),
         new Credit("Sounds: Impact, Interface and Music Jingles packs", "Kenney", "CC0", "https://kenney.nl", phone: true),
         new Credit("Music: Chopin piano works", "Musopen", "CC0", "https://archive.org/details/musopen-chopin", phone: true),

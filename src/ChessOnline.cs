@@ -940,7 +940,7 @@ public class ChessOnline : MonoBehaviour
         StatusText = message;
         // A loser is passed only for a timeout. The last argument marks a draw, which excludes
         // aborted games.
-        if (controller != null) controller.EndOnline(message, reason == "time" ? loser : (Player?)null, winner, winner == null && reason != "aborted");
+        if (controller != null) controller.EndOnline(message, reason == "time" ? loser : null, winner, winner == null && reason != "aborted");
     }
 
     void SyncClock(long whiteMs, long blackMs, string running)

@@ -79,8 +79,8 @@ public class ChessPhoneBoard : MonoBehaviour,
         if (!s_Sprites.TryGetValue(fen, out Sprite sprite))
         {
             // For example 'n' gives "b" + 'N' = "bN" and 'Q' gives "wQ".
-            string number = (char.IsUpper(fen) ? "w" : "b") + char.ToUpperInvariant(fen);
-            sprite = Resources.Load<Sprite>("Phone/Pieces/" + number);
+            string spriteName = (char.IsUpper(fen) ? "w" : "b") + char.ToUpperInvariant(fen);
+            sprite = Resources.Load<Sprite>("Phone/Pieces/" + spriteName);
             s_Sprites[fen] = sprite;
         }
         return sprite;

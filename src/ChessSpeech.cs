@@ -97,7 +97,7 @@ public class ChessSpeech : MonoBehaviour
             // Windows' speech synthesis through PowerShell; where it is missing, only a warning is logged.
             if (_say != null && !_say.HasExited) _say.Kill();
             _say?.Dispose();
-            var quoted = text.Replace("'", "").Replace("\"", "");
+            var unquoted = text.Replace("'", "").Replace("\"", "");
             var info = new ProcessStartInfo(
                 "powershell.exe",
                 "-NoProfile -NonInteractive -WindowStyle Hidden -Command \"Add-Type -AssemblyName System.Speech; " +
@@ -105,7 +105,7 @@ public class ChessSpeech : MonoBehaviour
             { UseShellExecute = false, CreateNoWindow = true };
             // The phrase reaches the command through an environment variable that the command
             // reads, instead of being spliced into the command string.
-            info.EnvironmentVariables["CHESS_SAY_TEXT"] = quoted;
+            info.EnvironmentVariables["CHESS_SAY_TEXT"] = unquoted;
             _say = Process.Start(info);
         }
         catch (Exception e) { UnityEngine.Debug.LogWarning("Chess speech: " + e.Message); }
