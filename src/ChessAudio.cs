@@ -199,10 +199,10 @@ public class ChessAudio : MonoBehaviour
             Schedule(at + 0.09f, Pick(_sounds.place), landingPoint, 0.6f, Random.Range(1.0f, 1.08f));
         // Recorded so the clock press and the game result are timed after this landing.
         _lastLanding = at;
-        var board = _controller.Game;
+        var game = _controller.Game;
         // WhoseTurn is the side that must now move, which is the side the move may have checked;
         // checkmate is left to the result sound.
-        if (board.IsInCheck(board.WhoseTurn) && !board.IsCheckmated(board.WhoseTurn))
+        if (game.IsInCheck(game.WhoseTurn) && !game.IsCheckmated(game.WhoseTurn))
             Schedule(at + 0.08f, _sounds.check, landingPoint, 0.55f);
     }
 

@@ -253,7 +253,7 @@ public class ChessBoardView : MonoBehaviour
         var held = BoardCenterWorld;
         // Pose is saved so the art can be built at the origin with unit scale, where world-space
         // renderer bounds equal board-local values.
-        var pose = transform.position;
+        var position = transform.position;
         var rot = transform.rotation;
         var localScale = transform.localScale;
         transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
@@ -282,7 +282,7 @@ public class ChessBoardView : MonoBehaviour
         BuildArt();
 
         transform.localScale = localScale;
-        transform.SetPositionAndRotation(pose, rot);
+        transform.SetPositionAndRotation(position, rot);
         // Shifts the board so its centre lands where it was. With unit scale and no rotation,
         // moving from the frame (surface 0.12) to a fitted board (surface 0) raises the board by
         // 0.12 in world.
@@ -1050,11 +1050,11 @@ public class ChessBoardView : MonoBehaviour
         // Generous hit box, at least 0.6 of a square wide. The world size is
         // divided by the piece root's lossy scale, the space the box lives in.
         var collider = go.AddComponent<BoxCollider>();
-        var parentScale = go.transform.lossyScale;
+        var rootScale = go.transform.lossyScale;
         collider.center = go.transform.InverseTransformPoint(bounds.center);
         // Example: a model 0.3 wide on a board of world scale 1 still gets a box 0.6 wide.
         var flat = Mathf.Max(bounds.size.x, bounds.size.z, 0.6f * transform.lossyScale.x);
-        collider.size = new Vector3(flat / Mathf.Abs(parentScale.x), bounds.size.y / Mathf.Abs(parentScale.y), flat / Mathf.Abs(parentScale.z));
+        collider.size = new Vector3(flat / Mathf.Abs(rootScale.x), bounds.size.y / Mathf.Abs(rootScale.y), flat / Mathf.Abs(rootScale.z));
         return go;
     }
 

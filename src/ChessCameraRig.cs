@@ -9,7 +9,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
-using UInput = UnityEngine.Input;
 
 /// <summary>
 /// Orbits, pans and zooms a camera around the board centre with the keyboard and mouse.

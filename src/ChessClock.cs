@@ -9,7 +9,6 @@
 using System;
 using ChessDotNet;
 using UnityEngine;
-using UTime = UnityEngine.Time;
 
 /// <summary>
 /// A pair of chess clocks. Each side's time counts down while it is to move, with an optional increment
@@ -272,7 +271,7 @@ public class ChessClock : MonoBehaviour
         }
 
         // Unscaled time, so a changed Time.timeScale does not speed up or slow the clocks.
-        float dt = UTime.unscaledDeltaTime;
+        float dt = Time.unscaledDeltaTime;
         if (Running == Player.White)
         {
             // Clamped at zero, so the display never goes negative and the flag test below sees

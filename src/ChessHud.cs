@@ -600,7 +600,7 @@ public class ChessHud : MonoBehaviour
         Rect nameRow = Row(content, 1);
         Label(new Rect(nameRow.x, nameRow.y + 4f, 60f, nameRow.height), "Name");
         string typed = GUI.TextField(S(new Rect(nameRow.x + 62f, nameRow.y, 130f, nameRow.height)),
-            online.PlayerName, 20, s_TextField);
+            online.PlayerName, ChessOnline.MaxNameLength, s_TextField);
         if (typed != online.PlayerName)
         {
             online.PlayerName = typed;

@@ -251,14 +251,14 @@ public class ChessPalace : MonoBehaviour
         {
             // Objects added to the room scenes after they loaded move to the board's scene
             // so they survive the unload, and the board's scene becomes active again.
-            Scene board = _board.gameObject.scene;
+            Scene boardScene = _board.gameObject.scene;
             foreach (string n in _loadedScenes)
             {
                 Scene rs = SceneManager.GetSceneByName(n);
                 foreach (GameObject g in rs.GetRootGameObjects())
-                    if (!_roomRoots.Contains(g)) SceneManager.MoveGameObjectToScene(g, board);
+                    if (!_roomRoots.Contains(g)) SceneManager.MoveGameObjectToScene(g, boardScene);
             }
-            SceneManager.SetActiveScene(board);
+            SceneManager.SetActiveScene(boardScene);
             // Each unload is awaited in turn before the lists are cleared.
             foreach (string n in _loadedScenes) yield return SceneManager.UnloadSceneAsync(n);
             _roomRoots.Clear();

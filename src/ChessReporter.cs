@@ -31,7 +31,7 @@ public class ChessReporter : MonoBehaviour
 
     // CHESS_REPORT_URL points the reports at another receiver, such as the stand-in on this machine.
     static readonly string ReportUrl = Environment.GetEnvironmentVariable("CHESS_REPORT_URL")
-        ?? "wss://chess-reports.example".Replace("wss://", "https://") + "/api/report";
+        ?? "https://chess-reports.example/api/report";
 
     /// <summary>
     /// Filled from whatever thread logs, so it has to be a concurrent queue; only Update empties

@@ -1192,23 +1192,23 @@ public class ChessVrPanel : MonoBehaviour
     static string Wrap(string text, int columns)
     {
         var lines = new System.Text.StringBuilder();
-        var line = 0;
+        var lineLength = 0;
         foreach (var word in text.Split(' '))
         {
             // The +1 counts the space that would join the word to the line; the first word on a
             // line never breaks.
-            if (line > 0 && line + word.Length + 1 > columns)
+            if (lineLength > 0 && lineLength + word.Length + 1 > columns)
             {
                 lines.Append('\n');
-                line = 0;
+                lineLength = 0;
             }
-            else if (line > 0)
+            else if (lineLength > 0)
             {
                 lines.Append(' ');
-                line++;
+                lineLength++;
             }
             lines.Append(word);
-            line += word.Length;
+            lineLength += word.Length;
         }
         return lines.ToString();
     }
