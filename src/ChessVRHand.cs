@@ -201,13 +201,7 @@ public class ChessVrHand : ChessVrPointer
             // Losing tracking drops a held pinch without raising a press, and the tips and model
             // show an open hand again. If the fingers are still together when tracking returns,
             // that counts as a new press.
-            if (_pinching)
-            {
-                _joints[XRHandJointIDUtility.ToIndex(XRHandJointID.ThumbTip)].GetComponent<Renderer>().sharedMaterial = _skin;
-                _joints[XRHandJointIDUtility.ToIndex(XRHandJointID.IndexTip)].GetComponent<Renderer>().sharedMaterial = _skin;
-                if (_model != null)
-                    _model.SetPinching(false);
-            }
+            if (_pinching) ShowPinch(false);
             _pinching = false;
         }
 
@@ -293,14 +287,17 @@ public class ChessVrHand : ChessVrPointer
         _pressedThisFrame = pinching && !_pinching;
 
         // Materials and the model are updated only when the state flips, not every frame.
-        if (pinching != _pinching)
-        {
-            var mat = pinching ? _skinPinched : _skin;
-            _joints[thumbTip].GetComponent<Renderer>().sharedMaterial = mat;
-            _joints[indexTip].GetComponent<Renderer>().sharedMaterial = mat;
-            if (_model != null)
-                _model.SetPinching(pinching);
-        }
+        if (pinching != _pinching) ShowPinch(pinching);
         _pinching = pinching;
+    }
+
+    /// <summary>Colours the thumb and index tips and poses the hand model for a pinch or an open hand.</summary>
+    void ShowPinch(bool pinching)
+    {
+        var mat = pinching ? _skinPinched : _skin;
+        _joints[XRHandJointIDUtility.ToIndex(XRHandJointID.ThumbTip)].GetComponent<Renderer>().sharedMaterial = mat;
+        _joints[XRHandJointIDUtility.ToIndex(XRHandJointID.IndexTip)].GetComponent<Renderer>().sharedMaterial = mat;
+        if (_model != null)
+            _model.SetPinching(pinching);
     }
 }
