@@ -688,7 +688,7 @@ public class ChessGameController : MonoBehaviour
         {
             if (_engine == null) _engine = new StockfishUci();
             // A failed start reports the engine's last error and plays no move.
-            if (!await _engine.StartAsync(_engineCts.Token))
+            if (!await _engine.StartAsync(token))
             {
                 SetStatus("Engine error: " + _engine.LastError);
                 return;
@@ -696,7 +696,7 @@ public class ChessGameController : MonoBehaviour
             // Reads the level when the search starts, so a level changed by CycleLevel applies
             // from the next engine move.
             var (_, skillLevel, moveMs) = Levels[LevelIndex];
-            var uci = await _engine.BestMoveAsync(Game.GetFen(), _uciHistory, moveMs, skillLevel, _engineCts.Token);
+            var uci = await _engine.BestMoveAsync(Game.GetFen(), _uciHistory, moveMs, skillLevel, token);
             // A take back or new game during the search leaves its answer unplayed.
             token.ThrowIfCancellationRequested();
             // An empty answer or "(none)" means no move was given; the status says so and nothing
